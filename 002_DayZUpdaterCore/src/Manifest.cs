@@ -14,19 +14,58 @@ public sealed record ChunkInfo
     /// The integer keys set the serialized layout, so renumbering them breaks manifests that were
     /// already written.
     /// </summary>
-    [Key(0)] public required string Hash { get; init; }
-    [Key(1)] public required long Offset { get; init; }
-    [Key(2)] public required int Size { get; init; }
-    [Key(3)] public required int CompressedSize { get; init; }
-    [Key(4)] public required CompressionType Compression { get; init; }
+    [Key(0)] public string Hash { get; set; } = "";
+    [Key(1)] public long Offset { get; set; }
+    [Key(2)] public int Size { get; set; }
+    [Key(3)] public int CompressedSize { get; set; }
+    [Key(4)] public CompressionType Compression { get; set; }
 }
 
 [MessagePackObject]
 public sealed record FileEntry
 {
-    [Key(0)] public required string Path { get; init; }
-    [Key(1)] public required long Size { get; init; }
-    [Key(2)] public required string Hash { get; init; }
-    [Key(3)] public required List<ChunkInfo> Chunks { get; init; }
-    [Key(4)] public FileType Type { get; init; }
+    [Key(0)] public string Path { get; set; } = "";
+    [Key(1)] public long Size { get; set; }
+    [Key(2)] public string Hash { get; set; } = "";
+    [Key(3)] public List<ChunkInfo> Chunks { get; set; } = [];
+    [Key(4)] public FileType Type { get; set; }
+}
+
+[MessagePackObject]
+public sealed record Manifest
+{
+    [Key(0)] public string ModelId { get; set; } = "";
+    [Key(1)] public string Version { get; set; } = "";
+    [Key(2)] public DateTimeOffset CreatedAt { get; set; }
+    [Key(3)] public long TotalSize { get; set; }
+    [Key(4)] public long TotalCompressedSize { get; set; }
+    [Key(5)] public List<FileEntry> Files { get; set; } = [];
+    [Key(6)] public string? PreviousVersion { get; set; }
+    [Key(7)] public List<PatchInfo>? AvailablePatches { get; set; }
+    [Key(8)] public int FormatVersion { get; set; }
+    [Key(9)] public string? ComponentVersion { get; set; }
+}
+
+[MessagePackObject]
+public sealed record PatchInfo
+{
+    [Key(0)] public string FromVersion { get; set; } = "";
+    [Key(1)] public string ToVersion { get; set; } = "";
+    [Key(2)] public long PatchSize { get; set; }
+    [Key(3)] public string PatchHash { get; set; } = "";
+    [Key(4)] public string FilePath { get; set; } = "";
+    [Key(5)] public PatchAlgorithm Algorithm { get; set; }
+}
+
+/// <summary>
+/// ManifestData holds the serialized Manifest exactly as it was signed, so the signature is
+/// checked over those bytes before they are read.
+/// </summary>
+[MessagePackObject]
+public sealed record SignedManifest
+{
+    [Key(0)] public byte[] ManifestData { get; set; } = [];
+    [Key(1)] public byte[] Signature { get; set; } = [];
+    [Key(2)] public string? KeyId { get; set; }
+    [Key(3)] public DateTimeOffset SignedAt { get; set; }
 }

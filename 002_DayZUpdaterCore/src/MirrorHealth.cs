@@ -35,6 +35,39 @@ public sealed class MirrorHealth(HttpClient http, byte[] trustedKey)
     }
 
     /// <summary>
+    /// Probes a mirror in the order a download needs it: its health reply, its copy of the signed
+    /// index for this publication, then each sample chunk. The first step that fails names the
+    /// status; the health request's time is the latency of an Online result.
+    /// </summary>
+    public async Task<MirrorObservation> CheckAsync(MirrorDefinition mirror, Publication index, string[] sampleChunkHashes, HealthSettings settings, CancellationToken ct, string? indexHash = null)
+    {
+        if (!mirror.Enabled) return Result(MirrorStatus.Disabled, null, null, "disabled");
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct); deadline.CancelAfter(TimeSpan.FromSeconds(settings.HealthCheckTimeoutSeconds));
+        long latency;
+        try
+        {
+            var timer = Stopwatch.StartNew();
+            var bytes = await http.GetByteArrayAsync(Mirrors.Url(mirror.BaseUrl, "health"), deadline.Token).ConfigureAwait(false);
+            latency = timer.ElapsedMilliseconds;
+            var h = Format.Read<ServerHealth>(bytes);
+            if (h.ProtocolVersion != 1 || !h.DownloadMirror) return Result(MirrorStatus.MetadataFailed, latency, null, "Incompatible download mirror");
+        }
+        catch (Exception ex) when (!ct.IsCancellationRequested && Mirrors.IsEndpointFailure(ex)) { return Result(MirrorStatus.Unreachable, null, null, ex.Message); }
+        try { await new Mirrors(http, trustedKey).ReadIndexAsync(mirror.BaseUrl, deadline.Token, index, indexHash).ConfigureAwait(false); }
+        catch (Exception ex) when (!ct.IsCancellationRequested && Mirrors.IsEndpointFailure(ex)) { return Result(MirrorStatus.IndexFailed, latency, null, ex.Message); }
+        try
+        {
+            foreach (var hash in sampleChunkHashes)
+            {
+                using var response = await http.GetAsync(Mirrors.Url(mirror.BaseUrl, "chunks/" + hash), HttpCompletionOption.ResponseHeadersRead, deadline.Token).ConfigureAwait(false);
+                response.EnsureSuccessStatusCode();
+            }
+        }
+        catch (Exception ex) when (!ct.IsCancellationRequested && Mirrors.IsEndpointFailure(ex)) { return Result(MirrorStatus.OutOfSync, latency, index.Version, ex.Message); }
+        return Result(MirrorStatus.Online, latency, index.Version, null);
+    }
+
+    /// <summary>
     /// Takes the first chunk hash across each manifest's files in order. Manifests without chunks
     /// add nothing, and shared hashes appear once.
     /// </summary>
@@ -67,3 +100,11 @@ public sealed class MirrorHealthState
     public static IEnumerable<MirrorDefinition> Order(IEnumerable<MirrorDefinition> mirrors, string? preferred, Func<string, MirrorStatus> status, Func<string, double>? speed = null)
         => mirrors.Where(m => m.Enabled).OrderBy(m => status(m.Id) is MirrorStatus.Unreachable or MirrorStatus.MetadataFailed or MirrorStatus.IndexFailed).ThenByDescending(m => m.Id == preferred).ThenBy(m => status(m.Id)!=MirrorStatus.Online).ThenBy(m=>m.Priority).ThenByDescending(m=>speed?.Invoke(m.Id)??0).ThenBy(m=>-Math.Log(1-Random.Shared.NextDouble())/m.Weight);
 }
+
+/// <summary>The first request and three warm repeats; MedianMs ranks mirrors by the warm ones.</summary>
+public sealed record MirrorLatency(long FirstMs, long FirstWarmMs, long SecondWarmMs, long ThirdWarmMs)
+{
+    public long MedianMs => new[] { FirstWarmMs, SecondWarmMs, ThirdWarmMs }.Order().ElementAt(1);
+}
+
+public sealed record MirrorObservation(MirrorStatus Status, long? LatencyMs, string? Version, string? Reason, DateTimeOffset CheckedAt);

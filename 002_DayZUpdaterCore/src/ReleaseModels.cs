@@ -76,7 +76,7 @@ public sealed class VerifiedMetadata
   /// <summary>
   /// Used for the manifests, which are deserialized here directly rather than through Format.
   /// </summary>
-  static readonly MessagePackSerializerOptions Serialization = MessagePackSerializerOptions.Standard.WithSecurity(MessagePackSecurity.UntrustedData);
+  static readonly MessagePackSerializerOptions Serialization = MessagePackSerializerOptions.Standard.WithResolver(MessagePack.Resolvers.CompositeResolver.Create(GeneratedMessagePackResolver.Instance, MessagePack.Resolvers.StandardResolver.Instance)).WithSecurity(MessagePackSecurity.UntrustedData);
   /// <summary>Reads one trustworthy activation.</summary>
   public static Activation ReadActivation(byte[] signed, byte[] trustedKey)
   {

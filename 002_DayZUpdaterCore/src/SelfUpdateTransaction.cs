@@ -16,7 +16,7 @@ namespace DayZUpdater.Core;
 
 /// <summary>
 /// Every path resolves against root, and every release check passes key, channel and policy to
-/// UpdaterTrust. Under Ed25519Only the installed binary is trusted through a stored signed proof,
+/// UpdaterTrust. Under Ed25519Required the installed binary is trusted through a stored signed proof,
 /// and under the default policy through its platform signature.
 /// </summary>
 public sealed class SelfUpdateTransaction(string root, byte[] key, string channel = "stable", UpdaterTrustPolicy policy = UpdaterTrustPolicy.Ed25519AndAuthenticodeRequired)
@@ -162,11 +162,11 @@ public sealed class SelfUpdateTransaction(string root, byte[] key, string channe
     public void VerifyPayload(string path, UpdaterFile payload) => UpdaterTrust.VerifyExecutable(path, payload, policy);
     public void VerifyEmbeddedHelper(string path) => UpdaterTrust.VerifyPlatformSignature(path, policy);
     /// <summary>
-    /// Under any policy other than Ed25519Only this does nothing.
+    /// Under any policy other than Ed25519Required this does nothing.
     /// </summary>
     public void RequireInstalledProofForDownload(UpdaterRelease next)
     {
-        if (policy == UpdaterTrustPolicy.Ed25519Only)
+        if (policy == UpdaterTrustPolicy.Ed25519Required)
         {
             VerifyPrevious(App, next);
         }
@@ -394,7 +394,7 @@ public sealed class SelfUpdateTransaction(string root, byte[] key, string channe
         LocalFiles.WriteAtomic(StatePath("started"), Format.Write(new StartupConfirmation(request.Token, Environment.ProcessId)));
     }
     /// <summary>
-    /// Under Ed25519Only the new manifest becomes the installed proof before Finish. A later
+    /// Under Ed25519Required the new manifest becomes the installed proof before Finish. A later
     /// VerifyPrevious then trusts this version as the base.
     /// </summary>
     public void Complete(UpdateRequest request, UpdaterRelease release, Process? helper = null)
@@ -403,7 +403,7 @@ public sealed class SelfUpdateTransaction(string root, byte[] key, string channe
         {
             throw new IOException("The new updater did not confirm startup.");
         }
-        if (policy == UpdaterTrustPolicy.Ed25519Only)
+        if (policy == UpdaterTrustPolicy.Ed25519Required)
         {
             LocalFiles.WriteAtomic(StatePath("installed-release.json"), request.SignedManifest);
         }

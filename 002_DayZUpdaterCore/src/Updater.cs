@@ -82,7 +82,7 @@ public sealed record UpdaterRelease(string Product,string Version,string Minimum
 public enum CompressionType:byte{None=0,Zstd=1,Brotli=2}
 public enum FileType:byte{Binary=0,Gguf=1,SafeTensors=2,Pth=3,Json=4,Text=5}
 public enum PatchAlgorithm:byte{BsDiff4=0,Xdelta3=1,Zstd=2}
-public enum MirrorStatus{Checking,Online,Offline,OutOfSync,Error,Disabled}
+public enum MirrorStatus{Checking,Online,Offline,OutOfSync,Error,Disabled,Unreachable,MetadataFailed,IndexFailed,Unknown,Degraded}
 
 public enum UpdaterMode{Interface,Update,Install,Check,Verify,Repair,SelfUpdate,Estimate}
 

@@ -1,0 +1,71 @@
+/*
+ * Stand-in for the distribution API's publishing side: builds every route the client reads from a
+ * real folder of files. Each top-level subfolder is one component ("dayz" becomes "dayz-game",
+ * any other name "mods-" + name); its files are cut into 1 MiB chunks, compressed with Zstd and
+ * listed in a manifest. Activation, index, topology and manifests are signed with the Ed25519
+ * test key from test-key.txt.
+ */
+using DayZUpdater.Core;
+using MessagePack;
+using NSec.Cryptography;
+using ZstdSharp;
+
+namespace Stubs;
+
+public sealed class PublishedFolder
+{
+    public const int ChunkSize = 1 << 20;
+    public Dictionary<string, byte[]> Routes { get; } = new(StringComparer.Ordinal);
+    public Key Key { get; }
+    public byte[] PublicKey => Key.PublicKey.Export(KeyBlobFormat.RawPublicKey);
+
+    public PublishedFolder(string folder, string baseUrl, string version = "1.0.0", long generation = 1, Key? key = null)
+    {
+        Key = key ?? LoadKey(Path.Combine(AppContext.BaseDirectory, "test-key.txt"));
+        var options = MessagePackSerializerOptions.Standard.WithResolver(MessagePack.Resolvers.CompositeResolver.Create(GeneratedMessagePackResolver.Instance, MessagePack.Resolvers.StandardResolver.Instance));
+        var projects = new List<Project>();
+        var manifests = new Dictionary<string, string>();
+        foreach (var directory in Directory.GetDirectories(folder).Order(StringComparer.Ordinal))
+        {
+            var name = Path.GetFileName(directory).ToLowerInvariant();
+            var id = name == "dayz" ? "dayz-game" : "mods-" + name;
+            var files = Directory.GetFiles(directory, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal)
+                .Select(path => Entry(Path.GetRelativePath(directory, path).Replace('\\', '/'), File.ReadAllBytes(path))).ToList();
+            var manifest = new Manifest { ModelId = id, Version = version, CreatedAt = DateTimeOffset.UtcNow, Files = files, FormatVersion = 1,
+                TotalSize = files.Sum(f => f.Size), TotalCompressedSize = files.Sum(f => f.Chunks.Sum(c => (long)c.CompressedSize)) };
+            var data = MessagePackSerializer.Serialize(manifest, options);
+            var signed = MessagePackSerializer.Serialize(new SignedManifest { ManifestData = data, Signature = Sign(data), SignedAt = DateTimeOffset.UtcNow }, options);
+            Routes[$"releases/{version}/manifests/{id}"] = signed;
+            manifests[id] = Format.Hash(signed);
+            projects.Add(new Project(id, Path.GetFileName(directory), name, id, [], true, true));
+        }
+        var projectBytes = Format.Write(projects.ToArray());
+        Routes[$"releases/{version}/projects.json"] = projectBytes;
+        var index = Signed(Format.Write(new DayZUpdater.Core.Publication(version, Format.Hash(projectBytes), manifests)));
+        Routes[$"releases/{version}/index.json"] = index;
+        Routes["index.json"] = Signed(Format.Write(new Activation(generation, version, Format.Hash(index))));
+        Routes["topology.json"] = Signed(Format.Write(new Topology([baseUrl], [new MirrorDefinition("local", "Local mirror", baseUrl)], null, generation)));
+        Routes["health"] = Format.Write(new ServerHealth(1, true, true));
+    }
+
+    public static Key LoadKey(string path) => Key.Import(SignatureAlgorithm.Ed25519, Convert.FromHexString(File.ReadAllText(path).Trim()), KeyBlobFormat.RawPrivateKey);
+
+    public byte[] Sign(byte[] payload) => SignatureAlgorithm.Ed25519.Sign(Key, payload);
+
+    public byte[] Signed(byte[] payload) => Format.Write(new SignedIndex(payload, Sign(payload)));
+
+    FileEntry Entry(string path, byte[] bytes)
+    {
+        var chunks = new List<ChunkInfo>();
+        using var compressor = new Compressor();
+        for (var offset = 0; offset < bytes.Length; offset += ChunkSize)
+        {
+            var part = bytes.AsSpan(offset, Math.Min(ChunkSize, bytes.Length - offset)).ToArray();
+            var packed = compressor.Wrap(part).ToArray();
+            var hash = Format.Hash(part);
+            Routes["chunks/" + hash] = packed;
+            chunks.Add(new ChunkInfo { Hash = hash, Offset = offset, Size = part.Length, CompressedSize = packed.Length, Compression = CompressionType.Zstd });
+        }
+        return new FileEntry { Path = path, Size = bytes.Length, Hash = Format.Hash(bytes), Chunks = chunks };
+    }
+}
