@@ -181,7 +181,7 @@ public partial class MainWindow : Window
             $"args={JsonSerializer.Serialize(App.OriginalArguments)}");
         // Normal and SelfUpdate keep the interactive window; every other mode is a one-shot
         // command.
-        _startupCommand = App.Command.Mode is not UpdaterMode.Normal and not UpdaterMode.SelfUpdate;
+        _startupCommand = App.Command.Mode is not UpdaterMode.Interface and not UpdaterMode.SelfUpdate;
         // ReloadAsync is the normal connection/catalog path and remains available on Retry.
         await ReloadAsync();
         if (!_startupCommand) return;
@@ -311,7 +311,7 @@ public partial class MainWindow : Window
             // Only an interactive Normal launch cleans completed cache at load, and only for an
             // existing folder. It passes false here, whereas CleanCacheAsync passes true after the
             // user confirms.
-            if (App.Command.Mode == UpdaterMode.Normal && Directory.Exists(GameRoot.Text.Trim()))
+            if (App.Command.Mode == UpdaterMode.Interface && Directory.Exists(GameRoot.Text.Trim()))
             {
                 string root = GameRoot.Text.Trim();
                 await Task.Run(() => session.CleanCompletedCache(root, false), ct);

@@ -3,5 +3,5 @@
  */
 namespace FenbeRix.Services;
 
-internal enum FileStage { Waiting, Checking, Found, Absent, Writing, Installed, Removed, Hashing, Finalizing }
+internal enum FileStage { Waiting, Checking, Found, Absent, Writing, Installed, Removed, Hashing, Finalizing, Searching, Downloading, Unpacking, Assembling, Committing, Cleaning, Completed }
 internal sealed record FileActivityEvent(FileStage Stage, string Path);

@@ -77,7 +77,7 @@ internal sealed partial class UpdateSession
         ct.ThrowIfCancellationRequested();
         var path = ReportPath("transfer-estimate.json");
         var total = results.Sum(item => item.TransferBytes);
-        LocalFiles.WriteAtomic(path, Format.Write(new TransferEstimate(report.Publication, report.Root, total, scan.Hashed, results)), jv);
+        LocalFiles.WriteAtomic(path, Format.Write(new TransferEstimate(report.Publication, report.Root, total, scan.Hashed, results)), requireMetadataPath);
         progress.Report($"Оценка передачи завершена · {DisplayFormat.Size(total)} · отчёт {path}");
     }
 
@@ -88,7 +88,7 @@ internal sealed partial class UpdateSession
     /// </summary>
     internal bool CheckLaunchReady(string root, VerifiedMetadata metadata)
     {
-        var state = new InstallationState(root, jr, null);
+        var state = new InstallationState(root, trustedKey, null);
         using var gate = state.Lock();
         if (state.PendingExists) { return false; }
         var version = SafePath.Resolve(root, "dayz/version.xml");
@@ -103,7 +103,7 @@ internal sealed partial class UpdateSession
     /// </summary>
     internal string? PrepareLauncherHandoff(string root, VerifiedMetadata metadata, DateTimeOffset now)
     {
-        var state = new InstallationState(root, jr, null);
+        var state = new InstallationState(root, trustedKey, null);
         using var gate = state.Lock();
         // This stays "unavailable" unless the file parses, so the message still has a value to
         // show.

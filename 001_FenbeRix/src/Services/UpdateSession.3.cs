@@ -146,7 +146,7 @@ internal sealed partial class UpdateSession
     {
         // The health-check deadline only bounds index verification. The download itself runs on
         // the caller's token alone.
-        var verifier = new Mirrors(jq!, jr!);
+        var verifier = new Mirrors(http!, trustedKey!);
         var expected = metadata.Index;
         string? failure = null;
         foreach (var mirror in mirrors)
@@ -262,5 +262,4 @@ internal sealed partial class UpdateSession
     /// </summary>
     internal sealed record ComponentCheck(string Component, int Total, int Checked, int Matches, int Missing, int Different, int Unreadable,
         long MissingBytes, long DifferentBytes);
-    internal sealed partial record FileDifference(string Component, string Path, string Status, long ExpectedSize, string Reason);
 }

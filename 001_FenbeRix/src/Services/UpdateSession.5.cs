@@ -3,7 +3,7 @@
  * CheckFilesAsync opens every manifest file under root and compares its length. When full is set,
  * it also compares a lowercase hex SHA-256 and requires a stamp taken before hashing to equal one
  * taken after. It tallies outcomes per component, sums them into a total, writes file-check.json
- * atomically and stores the read and hash byte counts in LastMetrics. RunAsync wraps RunCoreAsync
+ * atomically and stores the read and hash byte counts in LastMetrics. RunAsync wraps Run
  * and clears _activePublication on every exit.
  */
 using System.IO;
@@ -114,7 +114,7 @@ sealed partial class UpdateSession
 			checks.Sum(static item => item.MissingBytes),
 			checks.Sum(static item => item.DifferentBytes));
 		var checkReport = new FileCheckReport(publication, root!, full, total, checks, mismatches);
-		LocalFiles.WriteAtomic(report, Format.Write(checkReport), writeOptions, preserveAttributes: true);
+		LocalFiles.WriteAtomic(report, Format.Write(checkReport), requireMetadataPath);
 		LastMetrics = metrics;
 		// The download figure is fixed at zero because checking only reads local files.
 		progress.Report($"Файлов требуют восстановления: {mismatches.Count:N0} · прочитано {DisplayFormat.Size(metrics.Read)} · " +
@@ -130,9 +130,9 @@ sealed partial class UpdateSession
 	{
 		try
 		{
-			await RunCoreAsync(preferred, root, selected, full, repair, progress, selectedMirror, ct, observations,
-				incremental, transfer, estimate, activity, fastDelta, obsoleteCleanupConfirmed);
-			// Completed is signalled only when RunCoreAsync returns without throwing.
+			await Run(root, activity, transfer, progress, ct, estimate, repair, full, selected, fastDelta,
+				incremental, preferred, selectedMirror, observations, obsoleteCleanupConfirmed);
+			// Completed is signalled only when Run returns without throwing.
 			activity?.Begin(FileStage.Completed, null);
 		}
 		finally

@@ -38,7 +38,7 @@ internal sealed partial class UpdateSession
         // accepts before any state is read.
         if (repair || estimate)
             _trial?.RequireRoot(root);
-        var state = new InstallationState(root, HashCache, _trial);
+        var state = new InstallationState(root, trustedKey, _trial);
         // With a trial boundary, the resolved dependency set of the caller's selection is checked
         // first, and the selection is then replaced with a fixed two-component list.
         if ((repair || estimate) && _trial != null)
@@ -63,7 +63,7 @@ internal sealed partial class UpdateSession
         // A resumed transaction keeps the publication bundle it was started with; otherwise the
         // cached bundle of the current connection is used.
         var installBundle = pending?.Metadata ?? connection.Cached.Bundle;
-        var installMetadata = pending == null ? connection.Metadata : new VerifiedMetadata(installBundle, HashCache);
+        var installMetadata = pending == null ? connection.Metadata : new VerifiedMetadata(installBundle, trustedKey);
         // Only repair runs pin the publication they install.
         _activePublication = repair ? installMetadata : null;
         // Mirror topology is refreshed for the pinned publication so that downloads on resume use
@@ -246,7 +246,7 @@ internal sealed partial class UpdateSession
                 filePlans.Add((project, manifest, changed, stamps, priorItem, oldFiles));
             }
 
-            var storage = new InstallCache(state, ManagedCacheRoot);
+            var storage = new InstallCache(state, chunkCachePath);
             var boundary = _trial ?? new TrialInstallBoundary(state.Root);
             // A fresh repair always gets a new cache id; a resumed one reuses the recorded id,
             // which may be null.
@@ -262,14 +262,14 @@ internal sealed partial class UpdateSession
             // A null cache id uses the configured or legacy shared cache path with its own path
             // boundary; otherwise the managed per-transaction storage and the install boundary are
             // used.
-            var cachePath = cacheId == null ? CacheDirectory ?? DeduplicationCache.LegacyPath : storage.Path;
+            var cachePath = cacheId == null ? chunkCachePath ?? DeduplicationCache.LegacyPath : storage.Path;
             var cachePathIdentity = cacheId == null ? new TrialInstallBoundary(Path.GetFullPath(cachePath)) : boundary;
             SafePath.Resolve(cachePath, "index.json");
             if (pending == null)
             {
                 // Before a fresh transaction, leftover chunks from an earlier cleanup marker are
                 // removed; a managed cache folder that still exists afterwards stops the run.
-                if (File.Exists(state.PathInState("cleanup-chunks-v1.json"))) storage.Clean(HashCache);
+                if (File.Exists(state.PathInState("cleanup-chunks-v1.json"))) storage.Clean(trustedKey);
                 if (Directory.Exists(storage.Path)) throw new InvalidDataException("Существующий управляемый кэш требует проверки.");
             }
             else if (cacheId is { } resumedId)
@@ -341,7 +341,7 @@ internal sealed partial class UpdateSession
                 : storage.RequireFree;
             using var cache = new DeduplicationCache(cachePath, cachePathIdentity.RequirePath, requireCacheSpace, requiredChunks);
             var assembler = new FileAssembler(cache, boundary, storage.RequireFree, journal) { Activity = activity };
-            await using var downloader = new ChunkDownloader(HttpClient, cache, 4, 2) { Activity = activity };
+            await using var downloader = new ChunkDownloader(http, cache, 4, 2) { Activity = activity };
             // Starts at -1000 so the first event always reports, since TickCount64 is never
             // negative.
             var lastReport = -1000L;

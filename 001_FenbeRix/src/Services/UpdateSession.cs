@@ -290,13 +290,6 @@ internal sealed partial class UpdateSession(HttpClient http, byte[] trustedKey, 
         return selected.Length == 0 ? defaults : selected;
     }
 
-    public Task RunAsync(string preferred, string root, string[] selected, bool full, bool repair,
-        IProgress<string> progress, IProgress<string> selectedMirror, CancellationToken ct,
-        IProgress<(MirrorDefinition Mirror, MirrorObservation Observation)>? observations = null,
-        bool incremental = false, IProgress<string>? transfer = null, bool estimate = false,
-        FileActivity? activity = null, bool fastDelta = false, bool obsoleteCleanupConfirmed = false) =>
-        RunCoreAsync(preferred, root, selected, full, repair, progress, selectedMirror, ct, observations,
-            incremental, transfer, estimate, activity, fastDelta, obsoleteCleanupConfirmed);
     internal ObsoleteRow[] ObsoleteRows { get; private set; } = [];
     internal string? LatestQuarantineDirectory(string root)
     {
