@@ -595,7 +595,7 @@ public partial class MainWindow : Window
                 await Task.Run(() => session.RunAsync(preferred, root, selected,
                     full, repair, messages, activeMirror, ct, observations,
                     command?.UsesLegacyIncrementalCheck ?? false, activity: activity,
-                    fastDelta: command?.FastDelta ?? false, allowRepair: repair), ct);
+                    fastDelta: command?.FastDelta ?? false), ct);
             }
             finally
             {

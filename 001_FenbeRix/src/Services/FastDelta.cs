@@ -72,10 +72,10 @@ internal sealed class FastDelta(InstallationState state, string? installedHash, 
         proof.Checkpoint <= journal.Next && current.Usn < proof.Checkpoint;
 
     /// <summary>
-    /// Returns (ok, bytes hashed, cacheHit). A valid USN proof skips hashing and
+    /// Returns (valid, bytes read and hashed, deferred to the USN proof). A valid USN proof skips hashing and
     /// counts no bytes. Journal acquisition errors still verify normally.
     /// </summary>
-    internal async Task<(bool Ok, long Size, bool CacheHit)> VerifyAsync(string path, FileEntry target, FileEntry? previous, CancellationToken ct, FileActivity? activity = null)
+    internal async Task<(bool Valid, long BytesRead, bool Deferred)> VerifyAsync(string path, FileEntry target, FileEntry? previous, CancellationToken ct, FileActivity? activity = null)
     {
         ct.ThrowIfCancellationRequested();
         FileStream? stream = null;

@@ -317,8 +317,8 @@ internal sealed partial class UpdateSession(HttpClient http, byte[] trustedKey, 
     /// Counts quarantined files and their bytes, and deletes them only when the caller passes the
     /// totals it was shown.
     /// </summary>
-    internal (int Objects, long Bytes) QuarantineStorage(string root, bool delete, CancellationToken ct,
-        (int Objects, long Bytes)? expected = null)
+    internal (int Files, long Bytes) QuarantineStorage(string root, bool delete, CancellationToken ct,
+        (int Files, long Bytes)? expected = null)
     {
         TrialInstallBoundary boundary = _trial ?? new TrialInstallBoundary(root);
         boundary.RequireRoot(root);
