@@ -112,7 +112,8 @@ public partial class MainWindow : Window
         ("HealthText", "Статус", "Status"), ("LatencyText", "Задержка", "Latency"),
         ("SpeedText", "Скорость", "Speed"), ("RetryText", "Повторить подключение", "Retry connection"),
         ("TestText", "Тест скорости", "Speed test"), ("DetailsText", "Подробности", "Details"),
-        ("MinimizeText", "Свернуть", "Minimize"), ("CloseText", "Закрыть", "Close")
+        ("MinimizeText", "Свернуть", "Minimize"), ("CloseText", "Закрыть", "Close"),
+        ("LogText", "Журнал", "Log"), ("RefreshText", "Обновить зеркала", "Refresh mirrors")
     ];
 
     /// <summary>
@@ -290,7 +291,7 @@ public partial class MainWindow : Window
             var session = new UpdateSession(_http, trustedKey, _profile.MetadataFile,
                 ClientProfile.IsolatedTrial ? _profile.PathFor("chunks") : null,
                 availableSpace: lowSpaceTrial ? static _ => 0L : null,
-                ensureMutable: _profile.RequirePath);
+                requireMetadataPath: _profile.RequirePath);
             // The estimate may arrive off the UI thread, so the update is marshalled with
             // Dispatcher.Invoke. Storing the plan in Tag also stops RefreshRoot from overwriting
             // this text with the plain free-space line.

@@ -18,7 +18,7 @@ using System.Threading;
 using DayZUpdater.Core;
 namespace FenbeRix.Services;
 
-internal sealed class SelfUpdateClient
+internal sealed partial class SelfUpdateClient
 {
     private readonly HttpClient http;
     private readonly string root;
@@ -28,7 +28,7 @@ internal sealed class SelfUpdateClient
     /// The value comes from the assembly's "UpdaterChannel" metadata attribute, or is "stable" if
     /// there is none; SingleOrDefault throws if that key appears more than once.
     /// </summary>
-    private static readonly string Channel =
+    internal static readonly string Channel =
         typeof(SelfUpdateClient).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .SingleOrDefault(attribute => attribute.Key == "UpdaterChannel")?.Value ?? "stable";
     /// <summary>

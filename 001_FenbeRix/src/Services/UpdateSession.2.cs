@@ -52,9 +52,9 @@ internal sealed partial class UpdateSession
             // The count before the scan is kept, so the local-chunk figure can be derived as the
             // drop in missing once the scan has run.
             var unknown = missing.Count;
-            // The previous manifest's entries are passed with Versions emptied and are searched
-            // alongside the current manifest's entries as possible local sources.
-            var oldFiles = previous.TryGetValue(project.Id, out var before) ? before.Manifest.Files.Select(file => file with { Versions = [] }) : [];
+            // The previous manifest's entries are searched alongside the current manifest's entries
+            // as possible local sources.
+            var oldFiles = previous.TryGetValue(project.Id, out var before) ? before.Manifest.Files : [];
             // The callback does nothing, so this pass only counts chunks and stores none.
             await FindReusableChunksAsync(report.Root, files, oldFiles.Concat(manifest.Files), missing, scan,
                 (_, _, _) => Task.CompletedTask, ct);
@@ -215,6 +215,44 @@ internal sealed partial class UpdateSession
         }
         await FindReusableChunksAsync(root, target.Files, sources, missing, metrics,
             (hash, bytes, token) => { metrics.LocalReused += bytes.Length; return cache.StoreChunkAsync(hash, bytes, token); }, ct, activity);
+    }
+
+    /// <summary>
+    /// Looks for each missing chunk in the local files of the sources, at the offset a source entry
+    /// gives it; a chunk whose SHA-256 holds is handed to found and leaves missing. An unreadable
+    /// source is skipped.
+    /// </summary>
+    private static async Task FindReusableChunksAsync(string root, IEnumerable<FileEntry> targets,
+        IEnumerable<FileEntry> sources, HashSet<string> missing, UpdateMetrics metrics,
+        Func<string, byte[], CancellationToken, Task> found, CancellationToken ct, FileActivity? activity = null)
+    {
+        missing.IntersectWith(targets.SelectMany(file => file.Chunks).Select(chunk => chunk.Hash));
+        foreach (var source in sources.DistinctBy(file => file.Path, StringComparer.OrdinalIgnoreCase))
+        {
+            var chunks = source.Chunks.Where(chunk => missing.Contains(chunk.Hash)).ToArray();
+            var path = SafePath.Resolve(root, source.Path);
+            if (chunks.Length == 0 || !File.Exists(path)) continue;
+            activity?.Begin(FileStage.Searching, source.Path);
+            try
+            {
+                await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                foreach (var chunk in chunks.Where(chunk => chunk.Offset + chunk.Size <= stream.Length))
+                {
+                    ct.ThrowIfCancellationRequested();
+                    if (!missing.Contains(chunk.Hash)) continue;
+                    var bytes = new byte[chunk.Size];
+                    stream.Position = chunk.Offset;
+                    await stream.ReadExactlyAsync(bytes, ct);
+                    metrics.Read += bytes.Length;
+                    metrics.Hashed += bytes.Length;
+                    activity?.FileIo(bytes.Length);
+                    if (Format.Hash(bytes) != chunk.Hash) continue;
+                    await found(chunk.Hash, bytes, ct);
+                    missing.Remove(chunk.Hash);
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
     }
 
     /// <summary>

@@ -10,7 +10,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DayZUpdater.Core;
-using FenbeRix.Models;
 
 namespace FenbeRix.Services;
 

@@ -12,7 +12,6 @@
 using System.Diagnostics;
 using System.IO;
 using DayZUpdater.Core;
-using FenbeRix.Models;
 
 namespace FenbeRix.Services;
 
@@ -136,7 +135,7 @@ internal sealed partial class UpdateSession
             // summarises, records the metadata and returns.
             if (!repair)
             {
-                var report = await CheckFilesAsync(root, installMetadata.Index.Version, plans, full, progress, ct, activity);
+                var report = await CheckFilesAsync(plans, progress, ct, activity, root, full, installMetadata.Index.Version);
                 if (estimate)
                     await EstimateTransferAsync(report, plans, previous, progress, ct);
                 else if (full && connection.Api != null)
@@ -246,7 +245,7 @@ internal sealed partial class UpdateSession
                 filePlans.Add((project, manifest, changed, stamps, priorItem, oldFiles));
             }
 
-            var storage = new InstallCache(state, chunkCachePath);
+            var storage = new InstallCache(state, chunkCachePath, availableSpace);
             var boundary = _trial ?? new TrialInstallBoundary(state.Root);
             // A fresh repair always gets a new cache id; a resumed one reuses the recorded id,
             // which may be null.
@@ -387,8 +386,8 @@ internal sealed partial class UpdateSession
                         // Mirrors are ordered by health influence and score, with the preferred
                         // mirror passed in.
                         var orderedMirrors = DayZUpdater.Core.MirrorHealthState.Order(mirrorClients.Mirrors, preferredMirror,
-                            key => mirrorHealth.GetValueOrDefault(endpoints[key]).Influence,
-                            key => mirrorHealth.GetValueOrDefault(endpoints[key]).Score).ToArray();
+                            key => _statuses.GetValueOrDefault(endpoints[key]),
+                            key => _speeds.GetValueOrDefault(endpoints[key])).ToArray();
                         activity?.Begin(FileStage.Downloading);
                         var transport = await DownloadAsync(orderedMirrors, changedManifest, downloader, progress, selectedMirror, ct, observations, installMetadata, mirrorClients);
                         metrics.Downloaded = downloader.BytesDownloaded;
@@ -546,6 +545,34 @@ internal sealed partial class UpdateSession
         {
             // Runs on success, failure and cancellation, so the verifier is always released.
             quickVerifier?.Dispose();
+        }
+    }
+
+    /// <summary>Removes a completed run's managed chunk cache that its cleanup marker confirms;
+    /// interactive callers see the error, the start-up pass only logs it.</summary>
+    internal bool CleanCompletedCache(string root, bool interactive)
+    {
+        var state = new InstallationState(root, trustedKey, _trial);
+        if (!File.Exists(state.PathInState("cleanup-chunks-v1.json"))) return false;
+        try
+        {
+            using var installLock = state.Lock();
+            return !state.PendingExists && new InstallCache(state, chunkCachePath, availableSpace).Clean(trustedKey);
+        }
+        catch (Exception exception) when (!interactive && exception is IOException or UnauthorizedAccessException)
+        {
+            _log("Кэш не очищен: " + exception.Message);
+            return false;
+        }
+    }
+
+    /// <summary>The transaction is already complete, so a failed cleanup is only logged.</summary>
+    private void TryCleanup(InstallCache storage)
+    {
+        try { storage.Clean(trustedKey); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            _log("Кэш не очищен: " + exception.Message);
         }
     }
 }
