@@ -3,8 +3,10 @@
  * real folder of files. Each top-level subfolder is one component ("dayz" becomes "dayz-game",
  * any other name "mods-" + name); its files are cut into 1 MiB chunks, compressed with Zstd and
  * listed in a manifest. Activation, index, topology and manifests are signed with the Ed25519
- * test key from test-key.txt.
+ * test key from test-key.txt; 16 MiB of random bytes serve the mirror speed test. Given the previous publication, the index also names a removal list
+ * of the install paths that the new version no longer ships.
  */
+using System.Security.Cryptography;
 using DayZUpdater.Core;
 using MessagePack;
 using NSec.Cryptography;
@@ -18,9 +20,13 @@ public sealed class PublishedFolder
     public Dictionary<string, byte[]> Routes { get; } = new(StringComparer.Ordinal);
     public Key Key { get; }
     public byte[] PublicKey => Key.PublicKey.Export(KeyBlobFormat.RawPublicKey);
+    public string Version { get; }
+    /// <summary>The install paths each component ships.</summary>
+    public Dictionary<string, string[]> Targets { get; } = new(StringComparer.Ordinal);
 
-    public PublishedFolder(string folder, string baseUrl, string version = "1.0.0", long generation = 1, Key? key = null)
+    public PublishedFolder(string folder, string baseUrl, string version = "1.0.0", long generation = 1, Key? key = null, PublishedFolder? previous = null)
     {
+        Version = version;
         Key = key ?? LoadKey(Path.Combine(AppContext.BaseDirectory, "test-key.txt"));
         var options = MessagePackSerializerOptions.Standard.WithResolver(MessagePack.Resolvers.CompositeResolver.Create(GeneratedMessagePackResolver.Instance, MessagePack.Resolvers.StandardResolver.Instance));
         var projects = new List<Project>();
@@ -38,14 +44,24 @@ public sealed class PublishedFolder
             Routes[$"releases/{version}/manifests/{id}"] = signed;
             manifests[id] = Format.Hash(signed);
             projects.Add(new Project(id, Path.GetFileName(directory), name, id, [], true, true));
+            Targets[id] = files.Select(f => name + "/" + f.Path).ToArray();
+        }
+        string? removalsHash = null;
+        if (previous != null)
+        {
+            var removals = Format.Write(new ManagedRemovalList(previous.Version, version,
+                Targets.ToDictionary(t => t.Key, t => previous.Targets.GetValueOrDefault(t.Key, []).Except(t.Value, StringComparer.OrdinalIgnoreCase).ToArray())));
+            Routes[$"releases/{version}/removals.json"] = removals;
+            removalsHash = Format.Hash(removals);
         }
         var projectBytes = Format.Write(projects.ToArray());
         Routes[$"releases/{version}/projects.json"] = projectBytes;
-        var index = Signed(Format.Write(new DayZUpdater.Core.Publication(version, Format.Hash(projectBytes), manifests)));
+        var index = Signed(Format.Write(new DayZUpdater.Core.Publication(version, Format.Hash(projectBytes), manifests, RemovalsHash: removalsHash)));
         Routes[$"releases/{version}/index.json"] = index;
         Routes["index.json"] = Signed(Format.Write(new Activation(generation, version, Format.Hash(index))));
         Routes["topology.json"] = Signed(Format.Write(new Topology([baseUrl], [new MirrorDefinition("local", "Local mirror", baseUrl)], null, generation)));
         Routes["health"] = Format.Write(new ServerHealth(1, true, true));
+        Routes["speedtest"] = RandomNumberGenerator.GetBytes(16 << 20);
     }
 
     public static Key LoadKey(string path) => Key.Import(SignatureAlgorithm.Ed25519, Convert.FromHexString(File.ReadAllText(path).Trim()), KeyBlobFormat.RawPrivateKey);

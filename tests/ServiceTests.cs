@@ -1,7 +1,9 @@
 /*
- * Tests of the app's services (001 part, compiled by link): the trial install boundary and the
- * operation gate.
+ * Tests of the app's services (001 part, compiled by link): the trial install boundary, the
+ * operation gate and the start's command-line parse.
  */
+using DayZUpdater.Core;
+using FenbeRix;
 using FenbeRix.Services;
 using Xunit;
 
@@ -38,5 +40,15 @@ public sealed class ServiceTests
         Assert.False(gate.IsActive);
         Assert.Equal([true, false], busy);
         Assert.Equal("lifetime", OperationGate.CancellationSource(CancellationToken.None, true));
+    }
+
+    [Fact]
+    public void StartKeepsAGoodCommandLineAndRejectsABadOne()
+    {
+        Assert.Null(App.ParseArguments(["-estimate", "-root", "/games/x"]));
+        Assert.Equal("/games/x", App.Command.EstimateRoot);
+        Assert.Equal(["-estimate", "-root", "/games/x"], App.OriginalArguments);
+        Assert.NotNull(App.ParseArguments(["-verify", "-bogus"]));
+        Assert.Equal(2, App.BadArguments);
     }
 }

@@ -1,0 +1,104 @@
+/*
+ * End-to-end tests of the app's update session (001 part, compiled by link) against the stand-in
+ * server from stubs/, inside an isolated trial root: check, install, verify and repair, the space
+ * plan, quarantine and the completed run's chunk cache.
+ */
+using DayZUpdater.Core;
+using FenbeRix.Services;
+using Stubs;
+using Xunit;
+
+namespace Tests;
+
+public sealed class SessionTests : IDisposable
+{
+    static readonly string[] Trial = ["dayz-game", "mods-elveria"];
+    readonly string _trial = Directory.CreateTempSubdirectory("updater-trial-").FullName;
+    readonly Server _server;
+    readonly PublishedFolder _published;
+    readonly string _url;
+    readonly List<string> _log = [];
+
+    public SessionTests()
+    {
+        var big = new byte[PublishedFolder.ChunkSize + 100];
+        Random.Shared.NextBytes(big);
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _url = $"http://127.0.0.1:{port}/";
+        _published = new PublishedFolder(CoreTests.Folder(("dayz/a.txt", "game"u8.ToArray()), ("elveria/data/b.bin", big)), _url);
+        _server = Server.Start(_published, port);
+        TrialInstallBoundary.Current = new TrialInstallBoundary(_trial);
+    }
+
+    public void Dispose() => _server.Dispose();
+
+    UpdateSession Session(Func<DriveInfo, long>? space = null) => new(UpdateSession.CreateHttpClient(), _published.PublicKey,
+        Path.Combine(_trial, "profile", "catalog.json"), Path.Combine(_trial, "profile", "chunks"), _log.Add, availableSpace: space);
+
+    static Task Run(UpdateSession session, string root, bool full, bool repair) =>
+        session.RunAsync(null, root, Trial, full, repair, new Progress<string>(), new Progress<string>(), CancellationToken.None);
+
+    [Fact]
+    public async Task ChecksInstallsVerifiesAndRepairsAFolder()
+    {
+        var session = Session();
+        await session.LoadAsync([_url], CancellationToken.None);
+        Assert.Equal(Trial, session.Projects.Select(project => project.Id).Order());
+        var root = Path.Combine(_trial, "game");
+        Directory.CreateDirectory(root);
+
+        await Run(session, root, true, false);
+        Assert.Equal(2, session.ReadMatchingFileCheck(root, session.Projects)!.Totals.Missing);
+        await Run(session, root, true, true);
+        Assert.Equal("game", File.ReadAllText(Path.Combine(root, "dayz/a.txt")));
+        await Run(session, root, true, false);
+        Assert.Empty(session.ReadMatchingFileCheck(root, session.Projects)!.Differences);
+
+        File.WriteAllText(Path.Combine(root, "elveria/data/b.bin"), "changed");
+        await Run(session, root, true, false);
+        Assert.Single(session.ReadMatchingFileCheck(root, session.Projects)!.Differences);
+        await Run(session, root, true, true);
+        await Run(session, root, true, false);
+        Assert.Empty(session.ReadMatchingFileCheck(root, session.Projects)!.Differences);
+    }
+
+    [Fact]
+    public async Task RepairRefusesAPlanThatDoesNotFit()
+    {
+        var session = Session(_ => 0);
+        await session.LoadAsync([_url], CancellationToken.None);
+        var root = Directory.CreateDirectory(Path.Combine(_trial, "game")).FullName;
+        await Assert.ThrowsAsync<InsufficientSpaceException>(() => Run(session, root, true, true));
+        Assert.False(File.Exists(Path.Combine(root, "dayz/a.txt")));
+    }
+
+    [Fact]
+    public async Task UpgradeQuarantinesRemovedFilesAndCleansTheChunkCache()
+    {
+        var files = Enumerable.Range(0, 10).Select(i => ($"elveria/f{i}.txt", new[] { (byte)i })).Append(("dayz/a.txt", "game"u8.ToArray())).ToArray();
+        var folder = CoreTests.Folder(files);
+        var session = Session();
+        var root = Directory.CreateDirectory(Path.Combine(_trial, "game")).FullName;
+        foreach (var (key, value) in new PublishedFolder(folder, _url).Routes) _published.Routes[key] = value;
+        await session.LoadAsync([_url], CancellationToken.None);
+        await Run(session, root, true, true);
+
+        File.Delete(Path.Combine(folder, "elveria/f9.txt"));
+        foreach (var (key, value) in new PublishedFolder(folder, _url, "1.0.1", 2, previous: new PublishedFolder(CoreTests.Folder(files), _url)).Routes)
+            _published.Routes[key] = value;
+        await session.LoadAsync([_url], CancellationToken.None);
+        await Run(session, root, true, true);
+        Assert.False(File.Exists(Path.Combine(root, "elveria/f9.txt")));
+        Assert.False(Directory.Exists(Path.Combine(_trial, "profile", "chunks", "managed")));
+        Assert.False(session.CleanCompletedCache(root, true));
+
+        var counted = session.QuarantineStorage(root, false, CancellationToken.None);
+        Assert.Equal((1, 1L), counted);
+        Assert.Throws<InvalidOperationException>(() => session.QuarantineStorage(root, true, CancellationToken.None, (2, 1)));
+        session.QuarantineStorage(root, true, CancellationToken.None, counted);
+        Assert.Equal((0, 0L), session.QuarantineStorage(root, false, CancellationToken.None));
+    }
+}
