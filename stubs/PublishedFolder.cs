@@ -3,8 +3,9 @@
  * real folder of files. Each top-level subfolder is one component ("dayz" becomes "dayz-game",
  * any other name "mods-" + name); its files are cut into 1 MiB chunks, compressed with Zstd and
  * listed in a manifest. Activation, index, topology and manifests are signed with the Ed25519
- * test key from test-key.txt; 16 MiB of random bytes serve the mirror speed test. Given the previous publication, the index also names a removal list
- * of the install paths that the new version no longer ships.
+ * test key from test-key.txt; 16 MiB of random bytes serve the mirror speed test. Given the
+ * previous publication, the index also names a removal list of the install paths that the new
+ * version no longer ships.
  */
 using System.Security.Cryptography;
 using DayZUpdater.Core;
