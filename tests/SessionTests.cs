@@ -38,8 +38,8 @@ public sealed class SessionTests : IDisposable
     UpdateSession Session(Func<DriveInfo, long>? space = null) => new(UpdateSession.CreateHttpClient(), _published.PublicKey,
         Path.Combine(_trial, "profile", "catalog.json"), Path.Combine(_trial, "profile", "chunks"), _log.Add, availableSpace: space);
 
-    static Task Run(UpdateSession session, string root, bool full, bool repair) =>
-        session.RunAsync(null, root, Trial, full, repair, new Progress<string>(), new Progress<string>(), CancellationToken.None);
+    static Task Run(UpdateSession session, string root, bool full, bool repair, bool fastDelta = false) =>
+        session.RunAsync(null, root, Trial, full, repair, new Progress<string>(), new Progress<string>(), CancellationToken.None, fastDelta: fastDelta);
 
     [Fact]
     public async Task ChecksInstallsVerifiesAndRepairsAFolder()
@@ -63,6 +63,23 @@ public sealed class SessionTests : IDisposable
         await Run(session, root, true, true);
         await Run(session, root, true, false);
         Assert.Empty(session.ReadMatchingFileCheck(root, session.Projects)!.Differences);
+    }
+
+    [Fact]
+    public async Task QuickCheckComparesSizesAndFastDeltaRepairHashesWithoutAJournal()
+    {
+        var session = Session();
+        await session.LoadAsync([_url], CancellationToken.None);
+        var root = Directory.CreateDirectory(Path.Combine(_trial, "game")).FullName;
+        await Run(session, root, true, true);
+        var file = Path.Combine(root, "dayz/a.txt");
+        File.WriteAllText(file, "fame");
+
+        await Run(session, root, false, false);
+        var quick = Format.Read<UpdateSession.FileCheckReport>(File.ReadAllBytes(Path.Combine(_trial, "profile", "file-check.json")));
+        Assert.Equal((false, 0), (quick.Full, quick.Totals.Different));
+        await Run(session, root, true, true, fastDelta: true);
+        Assert.Equal("game", File.ReadAllText(file));
     }
 
     [Fact]
