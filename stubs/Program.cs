@@ -1,12 +1,15 @@
 /*
  * Stand-in distribution server: serves the routes of a PublishedFolder built from a folder, on
- * 127.0.0.1 at the port given as the second argument (default 8787). Usage: Stubs <folder> [port].
+ * 127.0.0.1 at the port given as the second argument (default 8787), and with an executable and
+ * its version also as the current updater release. Usage: Stubs <folder> [port] [Updater.exe version].
  */
 using System.Net;
 using Stubs;
 
-var folder = args.Length > 0 ? args[0] : throw new ArgumentException("Usage: Stubs <folder> [port]");
+var folder = args.Length > 0 ? args[0] : throw new ArgumentException("Usage: Stubs <folder> [port] [Updater.exe version]");
 var port = args.Length > 1 ? int.Parse(args[1]) : 8787;
-using var server = Server.Start(new PublishedFolder(folder, $"http://127.0.0.1:{port}/"), port);
+var published = new PublishedFolder(folder, $"http://127.0.0.1:{port}/");
+if (args.Length > 3) published.PublishUpdater(File.ReadAllBytes(args[2]), args[3], 1);
+using var server = Server.Start(published, port);
 Console.WriteLine($"Serving {folder} on http://127.0.0.1:{port}/");
 await Task.Delay(Timeout.Infinite);

@@ -5,7 +5,7 @@
  * listed in a manifest. Activation, index, topology and manifests are signed with the Ed25519
  * test key from test-key.txt; 16 MiB of random bytes serve the mirror speed test. Given the
  * previous publication, the index also names a removal list of the install paths that the new
- * version no longer ships.
+ * version no longer ships. PublishUpdater adds a signed updater release with its executable.
  */
 using System.Security.Cryptography;
 using DayZUpdater.Core;
@@ -63,6 +63,22 @@ public sealed class PublishedFolder
         Routes["topology.json"] = Signed(Format.Write(new Topology([baseUrl], [new MirrorDefinition("local", "Local mirror", baseUrl)], null, generation)));
         Routes["health"] = Format.Write(new ServerHealth(1, true, true));
         Routes["speedtest"] = RandomNumberGenerator.GetBytes(16 << 20);
+    }
+
+    /// <summary>
+    /// Serves the executable as the stable channel's current updater release, signed and bound to
+    /// its SHA-256, and returns the signed bytes.
+    /// </summary>
+    public byte[] PublishUpdater(byte[] executable, string version, long generation)
+    {
+        var hash = Convert.ToHexStringLower(SHA256.HashData(executable));
+        var path = UpdaterRelease.ChannelPath("stable") + "/releases/" + UpdaterRelease.NumericVersion(version).ToString(4);
+        var signed = Signed(Format.Write(new UpdaterRelease(UpdaterRelease.ProductId, version, "0.0.0.0", false, "win-x64", UpdaterRelease.Executable,
+            executable.Length, hash, path + "/" + UpdaterRelease.Executable, "", generation, null, "stable", UpdaterTrust.ManifestPurpose, "sha256:" + hash)));
+        Routes[path + "/" + UpdaterRelease.Executable] = executable;
+        Routes[path + "/updater.json"] = signed;
+        Routes[UpdaterRelease.ChannelPath("stable") + "/updater.json"] = signed;
+        return signed;
     }
 
     public static Key LoadKey(string path) => Key.Import(SignatureAlgorithm.Ed25519, Convert.FromHexString(File.ReadAllText(path).Trim()), KeyBlobFormat.RawPrivateKey);

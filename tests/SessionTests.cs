@@ -1,7 +1,7 @@
 /*
  * End-to-end tests of the app's update session (001 part, compiled by link) against the stand-in
- * server from stubs/, inside an isolated trial root: check, install, verify and repair, the space
- * plan, quarantine and the completed run's chunk cache.
+ * server from stubs/, inside an isolated trial root: check, estimate, install, verify and repair,
+ * the space plan, quarantine, the completed run's chunk cache and the self-update release check.
  */
 using DayZUpdater.Core;
 using FenbeRix.Services;
@@ -58,11 +58,40 @@ public sealed class SessionTests : IDisposable
         Assert.Empty(session.ReadMatchingFileCheck(root, session.Projects)!.Differences);
 
         File.WriteAllText(Path.Combine(root, "elveria/data/b.bin"), "changed");
+        var before = Snapshot(root);
         await Run(session, root, true, false);
         Assert.Single(session.ReadMatchingFileCheck(root, session.Projects)!.Differences);
+        await session.RunAsync(null, root, Trial, true, false, new Progress<string>(), new Progress<string>(), CancellationToken.None, estimate: true);
+        var estimate = Format.Read<UpdateSession.TransferEstimate>(File.ReadAllBytes(Path.Combine(_trial, "profile", "transfer-estimate.json")));
+        Assert.Equal(PublishedFolder.ChunkSize + 100, estimate!.TransferBytes);
+        Assert.Equal(before, Snapshot(root));
+        // MainWindow.xaml.cs turns a repair's FilesChanged into the exit code: 0 when true, 3 when false.
         await Run(session, root, true, true);
+        Assert.True(session.LastMetrics!.FilesChanged);
+        await Run(session, root, true, true);
+        Assert.False(session.LastMetrics!.FilesChanged);
         await Run(session, root, true, false);
         Assert.Empty(session.ReadMatchingFileCheck(root, session.Projects)!.Differences);
+    }
+
+    static string Snapshot(string root) => string.Join("\n", Directory.GetFileSystemEntries(root, "*", SearchOption.AllDirectories).Order()
+        .Select(path => path + (File.Exists(path) ? " " + Format.Hash(File.ReadAllBytes(path)) : "")));
+
+    [Fact]
+    public async Task SelfUpdateCheckAcceptsANewerSignedReleaseAndRefusesATamperedOne()
+    {
+        var signed = _published.PublishUpdater(SelfUpdateTests.Executable("2.0.0.0"), "2.0.0.0", 2);
+        SelfUpdateClient Client(string name) => new(UpdateSession.CreateHttpClient(),
+            Directory.CreateDirectory(Path.Combine(_trial, name)).FullName, _published.PublicKey, _log.Add);
+        var offer = await Client("accepted").CheckAsync([_url], CancellationToken.None);
+        Assert.True(offer!.Release.IsNewer("1.0.0.0"));
+
+        var envelope = Format.Read<SignedIndex>(signed)!;
+        var release = Format.Read<UpdaterRelease>(envelope.Payload)! with { Mandatory = true };
+        _published.Routes["updater/updater.json"] = Format.Write(envelope with { Payload = Format.Write(release) });
+        var refused = Client("tampered");
+        Assert.Null(await refused.CheckAsync([_url], CancellationToken.None));
+        Assert.NotNull(refused.CheckWarning);
     }
 
     [Fact]
