@@ -91,7 +91,7 @@ public sealed class CoreTests
         var root = OperatingSystem.IsWindows() ? @"C:\Game" : "/game";
         var update = UpdaterCommand.Parse(["-update", "-project", "ZOS", "-root", root, "-fast-delta"]);
         Assert.Equal((UpdaterMode.Update, "mods-zos", root, true), (update.Mode, update.Project, update.UpdateRoot, update.FastDelta));
-        Assert.Equal(root, UpdaterCommand.Parse(["-estimate", "-root", root]).EstimateRoot);
+        Assert.Equal(root, GameRootSelection.SelectForCommand(UpdaterCommand.Parse(["-estimate", "-root", root]), root + "-updater"));
         Assert.True(UpdaterCommand.Parse(["-update"]).UsesExecutableRoot);
         Assert.Equal(UpdaterMode.Interface, UpdaterCommand.Parse([]).Mode);
         Assert.Throws<ArgumentException>(() => UpdaterCommand.Parse(["-bogus"]));

@@ -11,7 +11,7 @@ public static class GameRootSelection
     public static string SelectForCommand(UpdaterCommand command, string executableRoot, string? trialRoot = null)
     {
         if (!command.UsesExecutableRoot)
-            return Select(command.UpdateRoot ?? trialRoot, executableRoot);
+            return Select(command.UpdateRoot ?? command.EstimateRoot ?? trialRoot, executableRoot);
 
         // Legacy updaters may relaunch a signed-release payload. Its executable
         // proves the signed package version, but any DayZ subdirectory it could
