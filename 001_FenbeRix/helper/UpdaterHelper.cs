@@ -19,13 +19,14 @@ internal static class UpdaterHelper
         output.WriteLine(token);
         output.Flush();
         if (transaction.Read() is not { } pending || pending.Request.Token != token) return 2;
-        // The parent is matched by its start time as well, so a reused PID is not waited for.
+        // The parent is matched by its start time as well, so a reused PID is not waited for; a
+        // parent that is already gone throws.
         try
         {
             using var parent = Process.GetProcessById(parentId);
             if (parent.StartTime.ToUniversalTime().Ticks == pending.Request.ParentStartUtcTicks) parent.WaitForExit();
         }
-        catch (ArgumentException) { }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException) { }
         using var transactionLock = transaction.Lock("transaction.lock");
         if (transaction.Read() is not ({ } request, { } release) || request.Token != token) return 2;
         Process? restarted = null;
