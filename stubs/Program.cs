@@ -1,7 +1,8 @@
 /*
  * Stand-in distribution server: serves the routes of a PublishedFolder built from a folder, on
- * 127.0.0.1 at the port given as the second argument (default 8787), and with an executable and
- * its version also as the current updater release. Usage: Stubs <folder> [port] [Updater.exe version].
+ * 127.0.0.1 at the port given as the second argument (default 8787), and given an executable and
+ * its version, that as the current updater release too.
+ * Usage: Stubs <folder> [port] [Updater.exe version].
  */
 using System.Net;
 using Stubs;
