@@ -5,7 +5,10 @@
  * listed in a manifest. Activation, index, topology and manifests are signed with the Ed25519
  * test key from test-key.txt; 16 MiB of random bytes serve the mirror speed test. Given the
  * previous publication, the index also names a removal list of the install paths that the new
- * version no longer ships. PublishUpdater adds a signed updater release with its executable.
+ * version no longer ships, and a "dayz/version.xml" has its game version and hash signed in the
+ * index and is served beside it. Manifests are dated by their files' write times, so the same
+ * folder, version and generation always give the same signed bytes. PublishUpdater adds a signed
+ * updater release with its executable.
  */
 using System.Security.Cryptography;
 using DayZUpdater.Core;
@@ -32,20 +35,32 @@ public sealed class PublishedFolder
         var options = MessagePackSerializerOptions.Standard.WithResolver(MessagePack.Resolvers.CompositeResolver.Create(GeneratedMessagePackResolver.Instance, MessagePack.Resolvers.StandardResolver.Instance));
         var projects = new List<Project>();
         var manifests = new Dictionary<string, string>();
+        string? gameVersion = null, versionXmlHash = null;
         foreach (var directory in Directory.GetDirectories(folder).Order(StringComparer.Ordinal))
         {
             var name = Path.GetFileName(directory).ToLowerInvariant();
             var id = name == "dayz" ? "dayz-game" : "mods-" + name;
-            var files = Directory.GetFiles(directory, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal)
-                .Select(path => Entry(Path.GetRelativePath(directory, path).Replace('\\', '/'), File.ReadAllBytes(path))).ToList();
-            var manifest = new Manifest { ModelId = id, Version = version, CreatedAt = DateTimeOffset.UtcNow, Files = files, FormatVersion = 1,
+            var paths = Directory.GetFiles(directory, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal).ToArray();
+            var files = paths.Select(path => Entry(Path.GetRelativePath(directory, path).Replace('\\', '/'), File.ReadAllBytes(path))).ToList();
+            // The files' newest write time stands for the clock, so the same folder signs the same
+            // bytes.
+            var time = new DateTimeOffset(paths.Select(File.GetLastWriteTimeUtc).DefaultIfEmpty(DateTime.UnixEpoch).Max());
+            var manifest = new Manifest { ModelId = id, Version = version, CreatedAt = time, Files = files, FormatVersion = 1,
                 TotalSize = files.Sum(f => f.Size), TotalCompressedSize = files.Sum(f => f.Chunks.Sum(c => (long)c.CompressedSize)) };
             var data = MessagePackSerializer.Serialize(manifest, options);
-            var signed = MessagePackSerializer.Serialize(new SignedManifest { ManifestData = data, Signature = Sign(data), SignedAt = DateTimeOffset.UtcNow }, options);
+            var signed = MessagePackSerializer.Serialize(new SignedManifest { ManifestData = data, Signature = Sign(data), SignedAt = time }, options);
             Routes[$"releases/{version}/manifests/{id}"] = signed;
             manifests[id] = Format.Hash(signed);
             projects.Add(new Project(id, Path.GetFileName(directory), name, id, [], true, true));
             Targets[id] = files.Select(f => name + "/" + f.Path).ToArray();
+            var versionXml = Path.Combine(directory, "version.xml");
+            if (id == "dayz-game" && File.Exists(versionXml))
+            {
+                var xml = File.ReadAllBytes(versionXml);
+                gameVersion = GameVersionXml.Parse(xml).ToString(4);
+                versionXmlHash = Format.Hash(xml);
+                Routes[$"releases/{version}/version.xml"] = xml;
+            }
         }
         string? removalsHash = null;
         if (previous != null)
@@ -57,7 +72,7 @@ public sealed class PublishedFolder
         }
         var projectBytes = Format.Write(projects.ToArray());
         Routes[$"releases/{version}/projects.json"] = projectBytes;
-        var index = Signed(Format.Write(new DayZUpdater.Core.Publication(version, Format.Hash(projectBytes), manifests, RemovalsHash: removalsHash)));
+        var index = Signed(Format.Write(new DayZUpdater.Core.Publication(version, Format.Hash(projectBytes), manifests, RemovalsHash: removalsHash, GameVersion: gameVersion, VersionXmlHash: versionXmlHash)));
         Routes[$"releases/{version}/index.json"] = index;
         Routes["index.json"] = Signed(Format.Write(new Activation(generation, version, Format.Hash(index))));
         Routes["topology.json"] = Signed(Format.Write(new Topology([baseUrl], [new MirrorDefinition("local", "Local mirror", baseUrl)], null, generation)));

@@ -44,7 +44,9 @@ public sealed class CoreTests
         Assert.Equal("elveria/a.bin", Format.InstallPath(metadata.Projects[1], "a.bin", metadata.Projects));
 
         var tampered = Bundle(published);
-        tampered.Manifests["dayz-game"][^1] ^= 1;
+        byte[] copy = [.. tampered.Manifests["dayz-game"]];
+        copy[^1] ^= 1;
+        tampered.Manifests["dayz-game"] = copy;
         Assert.Throws<InvalidDataException>(() => new VerifiedMetadata(tampered, published.PublicKey));
         var otherKey = NSec.Cryptography.Key.Create(NSec.Cryptography.SignatureAlgorithm.Ed25519).PublicKey.Export(NSec.Cryptography.KeyBlobFormat.RawPublicKey);
         Assert.Throws<InvalidDataException>(() => new VerifiedMetadata(Bundle(published), otherKey));

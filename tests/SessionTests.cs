@@ -18,17 +18,20 @@ public sealed class SessionTests : IDisposable
     readonly PublishedFolder _published;
     readonly string _url;
     readonly List<string> _log = [];
+    readonly byte[] _big = new byte[PublishedFolder.ChunkSize + 100];
+    readonly string _folder;
 
     public SessionTests()
     {
-        var big = new byte[PublishedFolder.ChunkSize + 100];
-        Random.Shared.NextBytes(big);
+        Random.Shared.NextBytes(_big);
         var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         probe.Start();
         var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         _url = $"http://127.0.0.1:{port}/";
-        _published = new PublishedFolder(CoreTests.Folder(("dayz/a.txt", "game"u8.ToArray()), ("elveria/data/b.bin", big)), _url);
+        _folder = CoreTests.Folder(("dayz/a.txt", "game"u8.ToArray()), ("dayz/version.xml", "<launcher><version>1.27.0.159</version></launcher>"u8.ToArray()),
+            ("elveria/data/b.bin", _big));
+        _published = new PublishedFolder(_folder, _url);
         _server = Server.Start(_published, port);
         TrialInstallBoundary.Current = new TrialInstallBoundary(_trial);
     }
@@ -51,7 +54,7 @@ public sealed class SessionTests : IDisposable
         Directory.CreateDirectory(root);
 
         await Run(session, root, true, false);
-        Assert.Equal(2, session.ReadMatchingFileCheck(root, session.Projects)!.Totals.Missing);
+        Assert.Equal(3, session.ReadMatchingFileCheck(root, session.Projects)!.Totals.Missing);
         await Run(session, root, true, true);
         Assert.Equal("game", File.ReadAllText(Path.Combine(root, "dayz/a.txt")));
         await Run(session, root, true, false);
@@ -109,6 +112,35 @@ public sealed class SessionTests : IDisposable
         Assert.Equal((false, 0), (quick.Full, quick.Totals.Different));
         await Run(session, root, true, true, fastDelta: true);
         Assert.Equal("game", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public async Task UpdateModeEndsLaunchReadyAfterTheStandInRestarts()
+    {
+        var session = Session();
+        await session.LoadAsync([_url], CancellationToken.None);
+        foreach (var (key, value) in new PublishedFolder(_folder, _url).Routes) _published.Routes[key] = value;
+        await session.LoadAsync([_url], CancellationToken.None);
+        var root = Directory.CreateDirectory(Path.Combine(_trial, "game")).FullName;
+        var command = UpdaterCommand.Parse(["-update", "-root", root]);
+        await session.RunAsync(null, root, session.SelectProjects(command, root, Trial), true, true, new Progress<string>(),
+            new Progress<string>(), CancellationToken.None, incremental: command.UsesLegacyIncrementalCheck);
+        Assert.True(session.CheckLaunchReady(root, session.LastCompletedMetadata!));
+    }
+
+    [Fact]
+    public async Task DownloadProgressReachesItsPlanWithCachedChunks()
+    {
+        var session = Session();
+        await session.LoadAsync([_url], CancellationToken.None);
+        var manifest = session.Connection.Metadata.Manifests["mods-elveria"];
+        using var cache = new DeduplicationCache(Path.Combine(_trial, "cache"), _ => { }, null, null);
+        await cache.StoreChunkAsync(manifest.Files[0].Chunks[0].Hash, _big[..PublishedFolder.ChunkSize], CancellationToken.None);
+        var activity = new FileActivity();
+        await using var downloader = new ChunkDownloader(UpdateSession.CreateHttpClient(), cache, 2, 1) { Activity = activity };
+        Assert.True((await downloader.DownloadManifestAsync(manifest, _url, CancellationToken.None)).Success);
+        var done = activity.Snapshot();
+        Assert.Equal(((long?)_big.Length, (long)_big.Length), (done.StageTotal, done.StageBytes));
     }
 
     [Fact]

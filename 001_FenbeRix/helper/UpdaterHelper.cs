@@ -20,7 +20,7 @@ internal static class UpdaterHelper
         output.Flush();
         if (transaction.Read() is not { } pending || pending.Request.Token != token) return 2;
         // The parent is matched by its start time as well, so a reused PID is not waited for; a
-        // parent that is already gone throws.
+        // parent that is already gone counts as exited.
         try
         {
             using var parent = Process.GetProcessById(parentId);

@@ -1,7 +1,8 @@
 /*
  * Starts the program: parses the command line, prepares the profile with the bundled publisher key
  * and licences, settles an interrupted self-update, runs the self-update for -selfupdate in its
- * progress window, and then opens MainWindow, whose result becomes the exit code.
+ * progress window, and then opens MainWindow, whose result becomes the exit code. A failure on
+ * the way, a refused -root included, is logged and shown, and the exit code is 1.
  */
 using System.Windows;
 using FenbeRix.Services;
@@ -30,17 +31,16 @@ public partial class App : Application
             var client = new SelfUpdateClient(UpdateSession.CreateHttpClient(), AppContext.BaseDirectory, key);
             await client.RecoverAtStartupAsync(CancellationToken.None);
             if (Command.Mode == UpdaterMode.SelfUpdate && await SelfUpdateAsync(client)) return;
+            MainWindow = new MainWindow();
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
+            MainWindow.Show();
         }
         catch (Exception exception)
         {
             FileLogger.Log(exception.ToString());
             MessageBox.Show(exception.Message, "Updater", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown(1);
-            return;
         }
-        MainWindow = new MainWindow();
-        ShutdownMode = ShutdownMode.OnMainWindowClose;
-        MainWindow.Show();
     }
 
     /// <summary>True when the helper took over and this process must exit for the swap.</summary>

@@ -180,7 +180,7 @@ public partial class MainWindow : Window
     {
         FileLogger.Log($"Режим запуска · PID={Environment.ProcessId} · mode={App.Command.Mode} · " +
             $"args={JsonSerializer.Serialize(App.OriginalArguments)}");
-        // Normal and SelfUpdate keep the interactive window; every other mode is a one-shot
+        // Interface and SelfUpdate keep the interactive window; every other mode is a one-shot
         // command.
         _startupCommand = App.Command.Mode is not UpdaterMode.Interface and not UpdaterMode.SelfUpdate;
         // ReloadAsync is the normal connection/catalog path and remains available on Retry.
@@ -309,7 +309,7 @@ public partial class MainWindow : Window
             _availableVersion = metadata.Metadata.Index.GameVersion;
             RenderConnection();
             RenderVersions();
-            // Only an interactive Normal launch cleans completed cache at load, and only for an
+            // Only an interactive Interface launch cleans completed cache at load, and only for an
             // existing folder. It passes false here, whereas CleanCacheAsync passes true after the
             // user confirms.
             if (App.Command.Mode == UpdaterMode.Interface && Directory.Exists(GameRoot.Text.Trim()))
@@ -475,9 +475,9 @@ public partial class MainWindow : Window
             var (state, brush) = status switch
             {
                 MirrorStatus.Online => (T("Доступен", "Online"), Brushes.PaleGreen),
-                MirrorStatus.Offline => (T("Недоступен", "Offline"), Brushes.LightSalmon),
+                MirrorStatus.Offline or MirrorStatus.Unreachable or MirrorStatus.Unknown => (T("Недоступен", "Offline"), Brushes.LightSalmon),
                 MirrorStatus.OutOfSync => (T("Нет публикации", "Release unavailable"), Brushes.DarkGoldenrod),
-                MirrorStatus.Error => (T("Ошибка", "Error"), Brushes.LightSalmon),
+                MirrorStatus.Error or MirrorStatus.MetadataFailed or MirrorStatus.IndexFailed or MirrorStatus.Degraded => (T("Ошибка", "Error"), Brushes.LightSalmon),
                 MirrorStatus.Disabled => (T("Отключён", "Disabled"), Brushes.Gray),
                 _ => (T("Проверяется", "Checking"), Brushes.SteelBlue),
             };
@@ -591,12 +591,14 @@ public partial class MainWindow : Window
                     RenderMirrors();
                 });
                 // The session runs on the thread pool, leaving the UI thread free for the progress
-                // callbacks and the timer. fastDelta and legacy incremental checking come only
-                // from command-line options; interactive runs pass false.
+                // callbacks and the timer. fastDelta, the estimate and legacy incremental checking
+                // come only from command-line options; interactive runs pass false. The repair
+                // consent given above also confirms the cleanup of obsolete files.
                 await Task.Run(() => session.RunAsync(preferred, root, selected,
                     full, repair, messages, activeMirror, ct, observations,
                     command?.UsesLegacyIncrementalCheck ?? false, activity: activity,
-                    fastDelta: command?.FastDelta ?? false), ct);
+                    fastDelta: command?.FastDelta ?? false, estimate: command?.Mode == UpdaterMode.Estimate,
+                    obsoleteCleanupConfirmed: repair), ct);
             }
             finally
             {

@@ -37,12 +37,12 @@ internal sealed partial class SelfUpdateClient
 /// <summary>The last verified updater release and the topology it came with.</summary>
 internal sealed record UpdaterCache(byte[] Signed, byte[] Topology);
 
-/// <summary>The running updater's version and release channel.</summary>
-internal sealed record UpdaterIdentity(string Version, string Channel)
+/// <summary>The running updater's release channel.</summary>
+internal sealed record UpdaterIdentity(string Channel)
 {
     internal static bool IsNewer(string current, string candidate) =>
         UpdaterRelease.NumericVersion(candidate) > UpdaterRelease.NumericVersion(current);
 
     internal static Task<UpdaterIdentity> ReadAsync(CancellationToken ct) => Task.Run(() =>
-        new UpdaterIdentity(SelfUpdateTransaction.FileVersion(Environment.ProcessPath!), SelfUpdateClient.Channel), ct);
+        new UpdaterIdentity(SelfUpdateClient.Channel), ct);
 }

@@ -2,7 +2,8 @@
  * Downloads a manifest's chunks from one mirror (`chunks/{hash}`) into the deduplication cache:
  * chunks already cached are skipped, each download is retried, must have the signed compressed
  * size, is decompressed with Zstd and must hash to its id before it is stored. Progress is
- * reported after every chunk.
+ * reported after every chunk; the activity's plan and ready count are unpacked bytes, cached
+ * chunks counted ready.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -38,7 +39,7 @@ internal sealed class ChunkDownloader(HttpClient http, DeduplicationCache cache,
         var clock = Stopwatch.StartNew();
         long bytesDone = 0;
         Activity?.Begin(FileStage.Downloading);
-        Activity?.DownloadPlan(result.TotalBytes);
+        Activity?.DownloadPlan(chunks.Sum(chunk => (long)chunk.Size));
         await Parallel.ForEachAsync(chunks, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, parallelism), CancellationToken = ct }, async (chunk, token) =>
         {
             try
@@ -54,8 +55,8 @@ internal sealed class ChunkDownloader(HttpClient http, DeduplicationCache cache,
                     await cache.StoreChunkAsync(chunk.Hash, bytes, token);
                     Interlocked.Increment(ref result._downloadedChunks);
                     Interlocked.Add(ref result._downloadedBytes, chunk.CompressedSize);
-                    Activity?.ChunkReady(bytes.Length);
                 }
+                Activity?.ChunkReady(chunk.Size);
                 done[chunk.Hash] = true;
             }
             catch (Exception ex) when (!token.IsCancellationRequested && Mirrors.IsEndpointFailure(ex))

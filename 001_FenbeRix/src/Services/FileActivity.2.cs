@@ -106,7 +106,7 @@ internal sealed class FileActivity
     internal void ChunkReady(long bytes)
     {
         Interlocked.Add(ref _ready, bytes);
-        // Disk counts both downloaded chunks and FileIo writes.
+        // Disk counts ready chunks, downloaded or read from the cache, and FileIo writes.
         Interlocked.Add(ref _disk, bytes);
     }
 

@@ -383,8 +383,8 @@ internal sealed partial class UpdateSession
                         ct.ThrowIfCancellationRequested();
                         var mirrorClients = Connection.Metadata.Topology;
                         var endpoints = mirrorClients.Mirrors.ToDictionary(mirror => mirror.Id, Endpoint);
-                        // Mirrors are ordered by health influence and score, with the preferred
-                        // mirror passed in.
+                        // Mirrors are ordered by their recorded status and speed, with the
+                        // preferred mirror passed in.
                         var orderedMirrors = DayZUpdater.Core.MirrorHealthState.Order(mirrorClients.Mirrors, preferredMirror,
                             key => _statuses.GetValueOrDefault(endpoints[key]),
                             key => _speeds.GetValueOrDefault(endpoints[key])).ToArray();

@@ -357,7 +357,7 @@ internal sealed partial class UpdateSession(HttpClient http, byte[] trustedKey, 
             }
         }
 
-        // Objects counts files only; directories are not included.
+        // Files counts files only; directories are not included.
         return (files.Count, bytes);
 
 
