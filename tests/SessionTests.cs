@@ -88,6 +88,11 @@ public sealed class SessionTests : IDisposable
             Directory.CreateDirectory(Path.Combine(_trial, name)).FullName, _published.PublicKey, _log.Add);
         var offer = await Client("accepted").CheckAsync([_url], CancellationToken.None);
         Assert.True(offer!.Release.IsNewer("1.0.0.0"));
+        var current = Client("current");
+        File.WriteAllBytes(current.Transaction.App, SelfUpdateTests.Executable("2.0.0.0"));
+        Assert.False((await current.CheckAsync([_url], CancellationToken.None))!.Release.IsNewer(current.CurrentVersion));
+        _published.PublishUpdater(SelfUpdateTests.Executable("3.0.0.0"), "3.0.0.0", 3);
+        Assert.Equal("3.0.0.0", (await current.CheckAsync([_url], CancellationToken.None))!.Release.Version);
 
         var envelope = Format.Read<SignedIndex>(signed)!;
         var release = Format.Read<UpdaterRelease>(envelope.Payload)! with { Mandatory = true };

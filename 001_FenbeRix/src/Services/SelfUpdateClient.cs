@@ -100,11 +100,11 @@ internal sealed partial class SelfUpdateClient
         try { return await Mirrors.TryAsync(bootstrap.Concat(knownTopology?.ApiEndpoints ?? []), async (endpoint, token) =>
                {
                     // Skips the network when this endpoint, once normalized, equals the first
-                    // cached API endpoint and IsNewer(CurrentVersion, known.Version) is false. In
+                    // cached API endpoint and IsNewer(CurrentVersion, known.Version) is true. In
                     // that case the cached offer is returned with its last flag set.
                     if (known is not null && cached is not null && knownTopology is not null
                         && string.Equals(AuthenticatedApi.NormalizeEndpoint(endpoint), knownTopology.ApiEndpoints[0], StringComparison.OrdinalIgnoreCase)
-                        && !UpdaterIdentity.IsNewer(CurrentVersion, known.Version))
+                        && UpdaterIdentity.IsNewer(CurrentVersion, known.Version))
                         return new SelfUpdateOffer(known, cached.Signed, knownTopology, true);
                     return await AuthenticatedApi.LoadReleaseAsync(http, endpoint, root, await UpdaterIdentity.ReadAsync(token), distributionKey, token);
                }, ct, null); }
