@@ -1,7 +1,7 @@
 /*
- * Tests of the self-update transaction (002 part) on a folder: prepare, swap and complete, and the
- * rollback of a swap whose restart fails, run by the helper of 001_FenbeRix/helper (compiled by
- * link). The releases are signed by the stand-in's PublishUpdater.
+ * Tests of the self-update transaction (DayZUpdater.Core) on a folder: prepare, swap and
+ * complete, and the rollback of a swap whose restart fails, run by the helper of FenbeRix/helper
+ * (compiled by link). The releases are signed by the stand-in's PublishUpdater.
  */
 using System.Reflection;
 using System.Reflection.Metadata;

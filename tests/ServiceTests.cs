@@ -1,5 +1,5 @@
 /*
- * Tests of the app's services (001 part, compiled by link): the trial install boundary, the
+ * Tests of the app's services (FenbeRix, compiled by link): the trial install boundary, the
  * operation gate and the start's command-line parse.
  */
 using DayZUpdater.Core;

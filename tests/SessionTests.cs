@@ -1,5 +1,5 @@
 /*
- * End-to-end tests of the app's update session (001 part, compiled by link) against the stand-in
+ * End-to-end tests of the app's update session (FenbeRix, compiled by link) against the stand-in
  * server from stubs/, inside an isolated trial root: check, estimate, install, verify and repair,
  * the space plan, quarantine, the completed run's chunk cache and the self-update release check.
  */

@@ -1,5 +1,5 @@
 /*
- * The helper's part of a prepared self-update (002_DayZUpdaterCore/src/SelfUpdateTransaction.cs):
+ * The helper's part of a prepared self-update (DayZUpdater.Core/src/SelfUpdateTransaction.cs):
  * it echoes the token, waits for the parent to exit, swaps Updater.exe, restarts it with the saved
  * arguments, and completes once the new copy confirms its start, or rolls back.
  */
