@@ -13,7 +13,7 @@ using DayZUpdater.Core;
 
 namespace FenbeRix.Services;
 
-sealed partial class UpdateSession
+internal sealed partial class UpdateSession
 {
 	private async Task<FileCheckReport> CheckFilesAsync(List<(Project Project, Manifest Manifest)> plan,
 		IProgress<string> progress, CancellationToken ct, FileActivity? activity = null, string? root = null, bool full = true,
