@@ -29,8 +29,6 @@ internal sealed record DeltaProof(string Root, string InstalledHash, Dictionary<
 internal sealed class FastDelta(InstallationState state, string? installedHash, bool resume) : IDisposable
 {
     private const string ProofName = "delta-proof.bin";
-    /// <summary>The game's version file, written only after the new state is saved.</summary>
-    internal const string IndexPath = "dayz/version.xml";
     /// <summary>
     /// Caps both the encrypted file that Load reads and the envelope that Save writes at 4 MiB.
     /// </summary>

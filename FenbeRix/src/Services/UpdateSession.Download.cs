@@ -23,7 +23,7 @@ internal sealed partial class UpdateSession
     /// Returns the scope's old directory and the authorized paths only when a directory scope was
     /// proven safe, otherwise null. Files may still be quarantined when null is returned.
     /// </summary>
-    private (string OldDirectory, string[] Projects)? QuarantineObsolete(
+    private (string OldDirectory, string[] Paths)? QuarantineObsolete(
         InstallationState state,
         Guid transactionId,
         Project project,

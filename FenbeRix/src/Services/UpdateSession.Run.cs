@@ -6,7 +6,7 @@
  * changed files, and saves installation state inside a journaled transaction that can be resumed.
  * The installation lock, the pending transaction record, the deduplication cache and the optional
  * FastDelta verifier are shared across these stages, and the final commit order is fixed: state
- * save, deferred index file, cleanup preparation, completion, and only then directory and cache
+ * save, deferred version file, cleanup preparation, completion, and only then directory and cache
  * cleanup.
  */
 using System.Diagnostics;
@@ -262,7 +262,7 @@ internal sealed partial class UpdateSession
             // boundary; otherwise the managed per-transaction storage and the install boundary are
             // used.
             var cachePath = cacheId == null ? chunkCachePath ?? DeduplicationCache.LegacyPath : storage.Path;
-            var cachePathIdentity = cacheId == null ? new TrialInstallBoundary(Path.GetFullPath(cachePath)) : boundary;
+            var cacheBoundary = cacheId == null ? new TrialInstallBoundary(Path.GetFullPath(cachePath)) : boundary;
             SafePath.Resolve(cachePath, "index.json");
             if (pending == null)
             {
@@ -281,7 +281,7 @@ internal sealed partial class UpdateSession
             var cachedChunks = new HashSet<string>(StringComparer.Ordinal);
             if (Directory.Exists(cachePath))
             {
-                using var checker = new DeduplicationCache(cachePath, cachePathIdentity.RequirePath, null, null);
+                using var checker = new DeduplicationCache(cachePath, cacheBoundary.RequirePath, null, null);
                 // Each distinct chunk hash of the changed files is looked up once; chunks already
                 // cached are passed to the space plan.
                 foreach (var chunk in allFiles.SelectMany(file => file.Chunks).DistinctBy(chunk => chunk.Hash))
@@ -338,7 +338,7 @@ internal sealed partial class UpdateSession
             Action<long> requireCacheSpace = cacheId == null
                 ? required => new SpacePlan(cacheDrive.Name, storage.Available(cacheDrive), required, 0L, 0L).Require()
                 : storage.RequireFree;
-            using var cache = new DeduplicationCache(cachePath, cachePathIdentity.RequirePath, requireCacheSpace, requiredChunks);
+            using var cache = new DeduplicationCache(cachePath, cacheBoundary.RequirePath, requireCacheSpace, requiredChunks);
             var assembler = new FileAssembler(cache, boundary, storage.RequireFree, journal) { Activity = activity };
             await using var downloader = new ChunkDownloader(http, cache, 4, 2) { Activity = activity };
             // Starts at -1000 so the first event always reports, since TickCount64 is never
@@ -357,10 +357,10 @@ internal sealed partial class UpdateSession
                        $"завершено {p.BytesPercent:0.0}% · {FormatSpeed(p.BytesPerSecond)}");
             };
             string? preferredMirror = preferred;
-            FileEntry? committedQuickFile = null;
-            Dictionary<string, FileStamp>? committedQuickStamps = null;
+            FileEntry? deferredVersionFile = null;
+            Dictionary<string, FileStamp>? deferredVersionStamps = null;
             var availableChunks = new HashSet<string>(StringComparer.Ordinal);
-            var obsoleteTransfers = new List<(string TransferId, string[] Paths)>();
+            var obsoleteDirectories = new List<(string Directory, string[] Paths)>();
             foreach (var (project, manifest, changed, stamps, priorComponent, oldFiles) in filePlans)
             {
                 // The total accumulates over components, so each progress line shows the running
@@ -377,38 +377,38 @@ internal sealed partial class UpdateSession
                     await ReuseChunksAsync(root, cache, changedManifest,
                         oldFiles.Values.Concat(manifest.Files), metrics, availableChunks, ct, activity);
                     // Loops until the cache holds every chunk of the changed files; a null
-                    // transport means every mirror failed.
+                    // mirror id means every mirror failed.
                     while (!await HasAllChunksAsync(cache, changedManifest, ct))
                     {
                         ct.ThrowIfCancellationRequested();
-                        var mirrorClients = Connection.Metadata.Topology;
-                        var endpoints = mirrorClients.Mirrors.ToDictionary(mirror => mirror.Id, Endpoint);
+                        var topology = Connection.Metadata.Topology;
+                        var endpoints = topology.Mirrors.ToDictionary(mirror => mirror.Id, Endpoint);
                         // Mirrors are ordered by their recorded status and speed, with the
                         // preferred mirror passed in.
-                        var orderedMirrors = DayZUpdater.Core.MirrorHealthState.Order(mirrorClients.Mirrors, preferredMirror,
+                        var orderedMirrors = MirrorHealthState.Order(topology.Mirrors, preferredMirror,
                             key => _statuses.GetValueOrDefault(endpoints[key]),
                             key => _speeds.GetValueOrDefault(endpoints[key])).ToArray();
                         activity?.Begin(FileStage.Downloading);
-                        var transport = await DownloadAsync(orderedMirrors, changedManifest, downloader, progress, selectedMirror, ct, observations, installMetadata, mirrorClients);
+                        var mirrorId = await DownloadAsync(orderedMirrors, changedManifest, downloader, progress, selectedMirror, ct, observations, installMetadata, topology);
                         metrics.Downloaded = downloader.BytesDownloaded;
                         transfer?.Report($"Скачано {DisplayFormat.Size(metrics.Downloaded)} · " +
                                $"{FormatSpeed(metrics.Downloaded / Math.Max(0.001, clock.Elapsed.TotalSeconds))}");
-                        if (transport != null)
+                        if (mirrorId != null)
                         {
                             // The successful mirror becomes preferred for the next component.
-                            preferredMirror = transport;
+                            preferredMirror = mirrorId;
                             break;
                         }
                         progress.Report("Все зеркала скачивания недоступны. Загрузка приостановлена; прогресс сохранён.");
                         // After a wait of the configured health interval, topology is refreshed
                         // and the preference is reset to the caller's choice before retrying.
-                        await Task.Delay(TimeSpan.FromSeconds(mirrorClients.Settings.HealthCheckIntervalSeconds), ct);
+                        await Task.Delay(TimeSpan.FromSeconds(topology.Settings.HealthCheckIntervalSeconds), ct);
                         await RefreshTopologyAsync(installBundle, installMetadata.Index.Version, ct);
                         preferredMirror = preferred;
                     }
-                    // The FastDelta index file is held back here and written only after the new
+                    // The version file is held back here and written only after the new
                     // state is saved.
-                    var assembledFiles = changed.Where(file => !string.Equals(file.Path, FastDelta.IndexPath, StringComparison.Ordinal)).ToList();
+                    var assembledFiles = changed.Where(file => !string.Equals(file.Path, GameVersionXml.InstallPath, StringComparison.Ordinal)).ToList();
                     // On Windows, assembly waits while the launcher executable would be replaced.
                     if (assembledFiles.Any(file => OperatingSystem.IsWindows() &&
                             file.Path.EndsWith("/dayz_launcher.exe", StringComparison.OrdinalIgnoreCase)))
@@ -426,11 +426,11 @@ internal sealed partial class UpdateSession
                     }
                     // SingleOrDefault is safe because targets are unique; the file and this
                     // component's stamps are kept for the deferred commit.
-                    var quickFile = changed.SingleOrDefault(file => string.Equals(file.Path, FastDelta.IndexPath, StringComparison.Ordinal));
-                    if (quickFile != null)
+                    var versionFile = changed.SingleOrDefault(file => string.Equals(file.Path, GameVersionXml.InstallPath, StringComparison.Ordinal));
+                    if (versionFile != null)
                     {
-                        committedQuickFile = quickFile;
-                        committedQuickStamps = stamps;
+                        deferredVersionFile = versionFile;
+                        deferredVersionStamps = stamps;
                     }
                 }
                 preserved[project.Id] = new InstalledComponent(proofDigest, stamps,
@@ -438,11 +438,11 @@ internal sealed partial class UpdateSession
                     installMetadata.Activation.Generation,
                     manifest.ComponentVersion);
                 // Obsolete files of a prior component are moved only inside a transaction with a
-                // cache id; each move returns its transfer id and paths for later folder cleanup.
+                // cache id; each move returns its old directory and paths for later folder cleanup.
                 if (priorComponent != null && cacheId is { } workflowId)
                 {
                     var moved = QuarantineObsolete(state, workflowId, project, installMetadata, priorComponent, previous.Values, metrics, ct);
-                    if (moved is { } movedTransfer) obsoleteTransfers.Add(movedTransfer);
+                    if (moved is { } movedDirectory) obsoleteDirectories.Add(movedDirectory);
                 }
                 progress.Report($"Обработано {DisplayFormat.Size(metrics.Changed)} · получено {DisplayFormat.Size(metrics.Downloaded)} · повторно использовано {DisplayFormat.Size(metrics.Reused)}");
                 availableChunks.UnionWith(changed.SelectMany(file => file.Chunks).Select(chunk => chunk.Hash));
@@ -451,7 +451,7 @@ internal sealed partial class UpdateSession
             // Removing obsolete files needs explicit user confirmation and a cache id; otherwise
             // it is only logged as skipped.
             if (repair && obsoleteCleanupConfirmed && cacheId is { } confirmedCacheId)
-                obsoleteDescription = InspectObsolete(state, installMetadata, selected!, confirmedCacheId, ct, obsoleteTransfers);
+                obsoleteDescription = InspectObsolete(state, installMetadata, selected!, confirmedCacheId, ct, obsoleteDirectories);
             else if (repair)
                 _log("Накопительная очистка пропущена: отсутствует подтверждение пользователя или транзакция.");
             var protectedPathPresent = false;
@@ -464,10 +464,10 @@ internal sealed partial class UpdateSession
                 // The verifier's inputs must still be unchanged before state is written, and again
                 // before completion.
                 quickVerifier?.RequireUnchanged();
-                // State is saved before the index file is written, so it is in place before the
-                // index file records the new version.
+                // State is saved before the version file is written, so it is in place before the
+                // version file records the new version.
                 var digest = state.Save(preserved);
-                if (committedQuickFile != null)
+                if (deferredVersionFile != null)
                 {
                     progress.Report("Состояние файлов сохранено · фиксация version.xml");
                     ct.ThrowIfCancellationRequested();
@@ -476,16 +476,16 @@ internal sealed partial class UpdateSession
                         ModelId = "dayz-game",
                         Version = installMetadata.Index.Version,
                         CreatedAt = DateTimeOffset.UtcNow,
-                        TotalSize = committedQuickFile.Size,
-                        TotalCompressedSize = committedQuickFile.Chunks.Sum(chunk => chunk.CompressedSize),
-                        Files = [committedQuickFile],
+                        TotalSize = deferredVersionFile.Size,
+                        TotalCompressedSize = deferredVersionFile.Chunks.Sum(chunk => chunk.CompressedSize),
+                        Files = [deferredVersionFile],
                         FormatVersion = 1
                     }, root, ct);
                     var version = SafePath.Resolve(root, "dayz/version.xml");
                     // The written file is read back and must match the publication's game version
                     // and the expected hash before its stamp is recorded and state is saved again.
-                    GameVersionXml.Validate(await File.ReadAllBytesAsync(version, CancellationToken.None), installMetadata.Index.GameVersion, committedQuickFile.Hash);
-                    committedQuickStamps![committedQuickFile.Path] = InstallationState.Stamp(version, committedQuickFile)!;
+                    GameVersionXml.Validate(await File.ReadAllBytesAsync(version, CancellationToken.None), installMetadata.Index.GameVersion, deferredVersionFile.Hash);
+                    deferredVersionStamps![deferredVersionFile.Path] = InstallationState.Stamp(version, deferredVersionFile)!;
                     progress.Report("version.xml установлен · сохранение отметки");
                     digest = state.Save(preserved);
                 }
@@ -501,15 +501,15 @@ internal sealed partial class UpdateSession
                 // The transaction is completed before any folder or cache cleanup, so a failure
                 // during cleanup does not reopen it.
                 state.Complete();
-                // Transfers are grouped by id ignoring case; a protected or non-empty folder in
+                // Moves are grouped by directory ignoring case; a protected or non-empty folder in
                 // any group sets the flag shown in the final message.
-                foreach (var directory in obsoleteTransfers.GroupBy(item => item.TransferId, StringComparer.OrdinalIgnoreCase))
+                foreach (var directory in obsoleteDirectories.GroupBy(item => item.Directory, StringComparer.OrdinalIgnoreCase))
                     protectedPathPresent |= CleanEmptyObsoleteDirectories(
                         root,
                         directory.Key,
                         directory.SelectMany(item => item.Paths),
                         ref emptyDirectoriesRemoved);
-                if (obsoleteTransfers.Count > 0)
+                if (obsoleteDirectories.Count > 0)
                     _log($"Удалено пустых устаревших каталогов: {emptyDirectoriesRemoved:N0}");
                 if (cacheId.HasValue)
                 {
