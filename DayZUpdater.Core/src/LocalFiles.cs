@@ -37,12 +37,12 @@ public sealed record ManagedRemovalList(
             AdditionalBaselines?.Count > 16)
             throw new InvalidDataException("Managed removal list identity mismatch");
         Validate(new(Components, Scopes));
-        if (Obsolete is { } f)
+        if (Obsolete is { } policy)
         {
-            if (f.Schema != 1 || f.Files is null || f.Files.Length > 10000)
+            if (policy.Schema != 1 || policy.Files is null || policy.Files.Length > 10000)
                 throw new InvalidDataException("Unsupported or oversized obsolete file policy");
             HashSet<string> seen = new(StringComparer.OrdinalIgnoreCase);
-            foreach (var file in f.Files)
+            foreach (var file in policy.Files)
             {
                 // An obsolete file must belong to a single available project with the fixed
                 // component id, sit in normalized form inside that project's install directory,

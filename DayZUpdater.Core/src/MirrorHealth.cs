@@ -27,9 +27,9 @@ public sealed class MirrorHealth(HttpClient http, byte[] trustedKey)
             // Timing stops before parsing, so it measures only the transfer. A reply with another
             // protocol version, or one not flagged as a download mirror, counts as an endpoint
             // failure.
-            async Task<long> timedGet() { var timer=Stopwatch.StartNew(); var bytes=await http.GetByteArrayAsync(url,deadline.Token).ConfigureAwait(false); var elapsed=timer.ElapsedMilliseconds; var h=Format.Read<ServerHealth>(bytes); if(h.ProtocolVersion!=1||!h.DownloadMirror)throw new InvalidDataException("Incompatible download mirror"); return elapsed; }
-            var metadata = firstMs ?? await timedGet(); var index = await timedGet(); var bytesProbe = await timedGet(); var chunk = await timedGet();
-            return new(metadata, index, bytesProbe, chunk);
+            async Task<long> timedGet() { var timer=Stopwatch.StartNew(); var bytes=await http.GetByteArrayAsync(url,deadline.Token).ConfigureAwait(false); var elapsed=timer.ElapsedMilliseconds; var health=Format.Read<ServerHealth>(bytes); if(health.ProtocolVersion!=1||!health.DownloadMirror)throw new InvalidDataException("Incompatible download mirror"); return elapsed; }
+            var first = firstMs ?? await timedGet(); var firstWarm = await timedGet(); var secondWarm = await timedGet(); var thirdWarm = await timedGet();
+            return new(first, firstWarm, secondWarm, thirdWarm);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested && Mirrors.IsEndpointFailure(ex)) { return null; }
     }
@@ -49,8 +49,8 @@ public sealed class MirrorHealth(HttpClient http, byte[] trustedKey)
             var timer = Stopwatch.StartNew();
             var bytes = await http.GetByteArrayAsync(Mirrors.Url(mirror.BaseUrl, "health"), deadline.Token).ConfigureAwait(false);
             latency = timer.ElapsedMilliseconds;
-            var h = Format.Read<ServerHealth>(bytes);
-            if (h.ProtocolVersion != 1 || !h.DownloadMirror) return Result(MirrorStatus.MetadataFailed, latency, null, "Incompatible download mirror");
+            var health = Format.Read<ServerHealth>(bytes);
+            if (health.ProtocolVersion != 1 || !health.DownloadMirror) return Result(MirrorStatus.MetadataFailed, latency, null, "Incompatible download mirror");
         }
         catch (Exception ex) when (!ct.IsCancellationRequested && Mirrors.IsEndpointFailure(ex)) { return Result(MirrorStatus.Unreachable, null, null, ex.Message); }
         try { await new Mirrors(http, trustedKey).ReadIndexAsync(mirror.BaseUrl, deadline.Token, index, indexHash).ConfigureAwait(false); }
