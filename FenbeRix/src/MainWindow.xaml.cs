@@ -200,7 +200,7 @@ public partial class MainWindow : Window
     /// the source tag and free-form details.
     /// </summary>
     private static void AuditOperation(string source, string details) =>
-        FenbeRix.Services.FileLogger.Log(
+        FileLogger.Log(
             $"{DateTimeOffset.UtcNow:O} PID={Environment.ProcessId} TID={GetCurrentThreadId()} source={source} {details}");
 
     /// <summary>
@@ -304,9 +304,9 @@ public partial class MainWindow : Window
                 DiskSpaceStatus.Foreground = plan.Fits ? (Brush)FindResource("Muted") : Brushes.LightSalmon;
             });
             await session.LoadAsync(bootstrap.ApiEndpoints, ct);
-            var metadata = session.Connection;
+            var connection = session.Connection;
             _session = session;
-            _availableVersion = metadata.Metadata.Index.GameVersion;
+            _availableVersion = connection.Metadata.Index.GameVersion;
             RenderConnection();
             RenderVersions();
             // Only an interactive Interface launch cleans completed cache at load, and only for an
@@ -334,7 +334,7 @@ public partial class MainWindow : Window
                 .Where(box => box.IsEnabled).ToDictionary(box => (string)box.Tag,
                     box => box.IsChecked == true, StringComparer.Ordinal);
             ProjectOptions.Children.Clear();
-            var resume = metadata.Cached.Resume;
+            var resume = connection.Cached.Resume;
             foreach (var project in session.Projects)
             {
                 // Preselection order: a trial install ticks only trial projects; otherwise an
@@ -365,7 +365,7 @@ public partial class MainWindow : Window
             await CheckMirrorsAsync(false);
             _timer.Start();
             // Api is null when the session fell back to the saved catalogue.
-            Report(metadata.Api == null ? "Доступна проверка по сохранённому каталогу." : "Каталог проверен.");
+            Report(connection.Api == null ? "Доступна проверка по сохранённому каталогу." : "Каталог проверен.");
         }
         catch
         {
@@ -521,7 +521,7 @@ public partial class MainWindow : Window
         {
             // A read-only command never repairs, and this return leaves _result as it was.
             if (repair && ReadOnlyCommand) return;
-            FenbeRix.Services.FileLogger.Log(
+            FileLogger.Log(
                 $"Запуск операции · PID={Environment.ProcessId} · trigger={trigger} · mode={App.Command.Mode} · " +
                 $"full={full} · repair={repair}");
             var session = _session ?? throw new InvalidOperationException("Сначала загрузите каталог.");
@@ -626,11 +626,11 @@ public partial class MainWindow : Window
             if (command?.Launcher == true)
             {
                 ct.ThrowIfCancellationRequested();
-                var validation = session.LastCompletedMetadata
+                var completed = session.LastCompletedMetadata
                     ?? throw new InvalidOperationException("Обновление не подтверждено.");
                 await UpdateSession.WaitForLauncherAsync(root, ct);
                 ct.ThrowIfCancellationRequested();
-                string? handoffError = session.PrepareLauncherHandoff(root, validation, DateTimeOffset.UtcNow);
+                string? handoffError = session.PrepareLauncherHandoff(root, completed, DateTimeOffset.UtcNow);
                 if (handoffError is not null)
                 {
                     Report(handoffError);
@@ -964,7 +964,7 @@ public partial class MainWindow : Window
     /// </summary>
     private string EnglishStatus(string text)
     {
-        string value = text switch
+        return text switch
         {
             "Каталог проверен." => "Catalog verified.",
             "Операция отменена." => "Operation cancelled.",
@@ -980,7 +980,6 @@ public partial class MainWindow : Window
                 "Files requiring repair: " + message.Split('·')[0]["Файлов требуют восстановления:".Length..].Trim(),
             _ => _operation.IsActive ? "Working…" : "See the log for details."
         };
-        return value;
     }
 
     // TextChanged can fire while the layout is still being connected.
@@ -1048,8 +1047,8 @@ public partial class MainWindow : Window
     private void RenderConnection()
     {
         if (_session is not { } session) return;
-        var metadata = session.Connection;
-        ApiStatus.Text = metadata.Api == null
+        var connection = session.Connection;
+        ApiStatus.Text = connection.Api == null
             ? T("Используется сохранённый каталог.", "Using the saved catalog.")
             : T("Каталог обновлений подтверждён.", "Update catalog verified.");
     }

@@ -118,37 +118,37 @@ internal sealed class ProfileStorage
         // The using declaration holds the lock on catalog.json.lock until the method returns,
         // covering the read, compare and write.
         using var locked = LocalFiles.Lock(cached + ".lock");
-        var pair = Format.Read<CachedMetadata>(File.ReadAllBytes(legacy));
-        var tuple = new VerifiedMetadata(pair.Bundle, key);
+        var legacyRecord = Format.Read<CachedMetadata>(File.ReadAllBytes(legacy));
+        var legacyMetadata = new VerifiedMetadata(legacyRecord.Bundle, key);
 
         if (!File.Exists(cached))
         {
             // Old resume records describe an installation we cannot bind to,
             // so they do not travel.
-            Write(cached, Format.Write(pair with { Resume = null }));
+            Write(cached, Format.Write(legacyRecord with { Resume = null }));
             return;
         }
         RequirePath(cached);
         var current = Format.Read<CachedMetadata>(File.ReadAllBytes(cached));
-        var newer = new VerifiedMetadata(current.Bundle, key);
+        var currentMetadata = new VerifiedMetadata(current.Bundle, key);
         // Equal generation with different activation, or equal revision with different topology
         // bytes, means two signed copies disagree: legacy generation 3 against cached generation 3
         // with differing activations throws instead of picking one.
-        if ((tuple.Activation.Generation == newer.Activation.Generation
-                && tuple.Activation != newer.Activation)
-            || (tuple.Topology.Revision == newer.Topology.Revision
-                && !pair.Bundle.Topology.AsSpan().SequenceEqual(current.Bundle.Topology)))
+        if ((legacyMetadata.Activation.Generation == currentMetadata.Activation.Generation
+                && legacyMetadata.Activation != currentMetadata.Activation)
+            || (legacyMetadata.Topology.Revision == currentMetadata.Topology.Revision
+                && !legacyRecord.Bundle.Topology.AsSpan().SequenceEqual(current.Bundle.Topology)))
             throw new InvalidDataException(
                 "Conflicting signed metadata during profile migration.");
         // Higher generation wins and a tie keeps the cached record; legacy 5 over cached 4 takes
         // the legacy record with Resume cleared.
-        var activation = tuple.Activation.Generation > newer.Activation.Generation
-                       ? pair with { Resume = null }
+        var activation = legacyMetadata.Activation.Generation > currentMetadata.Activation.Generation
+                       ? legacyRecord with { Resume = null }
                        : current;
         // Topology is chosen separately by revision, so the result can pair legacy activation with
         // cached topology or the reverse.
-        var topology = tuple.Topology.Revision > newer.Topology.Revision
-                     ? pair.Bundle.Topology
+        var topology = legacyMetadata.Topology.Revision > currentMetadata.Topology.Revision
+                     ? legacyRecord.Bundle.Topology
                      : current.Bundle.Topology;
         // When both choices came from the cached record there is nothing new, so the file is not
         // rewritten.

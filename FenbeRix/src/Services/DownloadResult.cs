@@ -1,6 +1,6 @@
 /*
  * Records a chunked download's outcome: success, planned totals, counts of downloaded, cached and
- * failed chunks and bytes, and per-package error messages.
+ * failed chunks and bytes, and per-chunk error messages.
  */
 using System.Buffers;
 using System.Net.Sockets;
@@ -28,5 +28,5 @@ public sealed class DownloadResult
     public int CachedChunks => _cachedChunks;
     public long CachedBytes => _cachedBytes;
     public int FailedChunks => _failedChunks;
-    public List<(string PackageName, string Error)>? FailedChunkDetails { get; set; }
+    public List<(string ChunkHash, string Error)>? FailedChunkDetails { get; set; }
 }

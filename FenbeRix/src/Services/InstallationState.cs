@@ -81,23 +81,23 @@ internal sealed class InstallationState(string root, byte[] trustedKey, TrialIns
             // Parsed proofs are cached by hash, so a proof shared by many components is read and
             // verified once.
             var metadata = new Dictionary<string, VerifiedMetadata>();
-            foreach (var (id, state_) in state.Components)
+            foreach (var (id, component) in state.Components)
             {
                 // Entries whose id or proof hash is malformed are skipped rather than failing the
                 // whole load.
-                if (!Format.Id().IsMatch(id) || !Format.Sha256().IsMatch(state_.Proof)) continue;
-                if (!metadata.TryGetValue(state_.Proof, out var current))
+                if (!Format.Id().IsMatch(id) || !Format.Sha256().IsMatch(component.Proof)) continue;
+                if (!metadata.TryGetValue(component.Proof, out var current))
                 {
-                    var proofBytes = File.ReadAllBytes(PathInState("proof-" + state_.Proof + ".json"));
+                    var proofBytes = File.ReadAllBytes(PathInState("proof-" + component.Proof + ".json"));
                     // The proof's bytes must hash to the name they are stored under before they
                     // are parsed and verified against the key.
-                    VerifiedMetadata.RequireHash(proofBytes, state_.Proof); current = new VerifiedMetadata(Format.Read<MetadataBundle>(proofBytes), _key); metadata.Add(state_.Proof, current);
+                    VerifiedMetadata.RequireHash(proofBytes, component.Proof); current = new VerifiedMetadata(Format.Read<MetadataBundle>(proofBytes), _key); metadata.Add(component.Proof, current);
                 }
                 var project = current.Projects.SingleOrDefault(p => p.Id == id && p.Available);
                 // A null recorded field matches anything, while a set field must equal the
                 // verified metadata. For example, if the recorded PublicationId is 7 but the index
                 // version is 8, the component is dropped.
-                if (project is not null && (state_.PublicationId is null || state_.PublicationId == current.Index.Version) && (state_.ActivationGeneration is null || state_.ActivationGeneration == current.Activation.Generation) && (state_.ComponentVersion is null || state_.ComponentVersion == current.Manifests[project.ManifestId].ComponentVersion)) result.Add(id, new PreviousComponent(project, current, state_));
+                if (project is not null && (component.PublicationId is null || component.PublicationId == current.Index.Version) && (component.ActivationGeneration is null || component.ActivationGeneration == current.Activation.Generation) && (component.ComponentVersion is null || component.ComponentVersion == current.Manifests[project.ManifestId].ComponentVersion)) result.Add(id, new PreviousComponent(project, current, component));
             }
         }
         catch (Exception exception) when (Mirrors.IsEndpointFailure(exception) || exception is NullReferenceException)

@@ -8,7 +8,7 @@ internal sealed class InsufficientSpaceException(string message) : InvalidOperat
     internal static bool IsDiskFull(IOException error)
     {
         // Only the low 16 bits of the HResult are compared against the fixed codes.
-        var error2 = error.HResult & 0xffff;
-        return error2 is 39 or 112 or 1816;
+        var code = error.HResult & 0xffff;
+        return code is 39 or 112 or 1816;
     }
 }

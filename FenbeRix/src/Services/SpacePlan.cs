@@ -40,7 +40,7 @@ internal sealed record SpacePlan(string Volume, long Available, long Required, l
         // example, size 100 with prefix 30 gives 70, and prefix 120 gives 0.
         var stage = present.Sum(item => Math.Max(0, checked(item.File.Size - item.PrefixBytes)));
         // Size of the largest file, or 0 when there are no files.
-        var simultaneous = present.Select(item => (long)item.File.Size).DefaultIfEmpty().Max();
+        var simultaneous = present.Select(item => item.File.Size).DefaultIfEmpty().Max();
         // For example, cache 500, peak 200, stage 70, largest 100 and reserve 50 give 920, or 220
         // when the cache is elsewhere. Overflow throws.
         var required = checked((cacheOnVolume ? cache + markedPeak : 0L) + stage + simultaneous + reserve);

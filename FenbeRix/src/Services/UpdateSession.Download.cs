@@ -146,7 +146,7 @@ internal sealed partial class UpdateSession
     {
         // The health-check deadline only bounds index verification. The download itself runs on
         // the caller's token alone.
-        var verifier = new Mirrors(http!, trustedKey!);
+        var verifier = new Mirrors(http, trustedKey);
         var expected = metadata.Index;
         string? failure = null;
         foreach (var mirror in mirrors)
@@ -172,7 +172,7 @@ internal sealed partial class UpdateSession
                 ct.ThrowIfCancellationRequested();
                 if (result.Success) return mirror.Id;
                 foreach (var detail in result.FailedChunkDetails ?? [])
-                    _log($"Топология {topology.Revision} · публикация {expected.Version} · зеркало {mirror.Id} · {mirror.BaseUrl} · чанк {detail.Item1}: {detail.Item2}");
+                    _log($"Топология {topology.Revision} · публикация {expected.Version} · зеркало {mirror.Id} · {mirror.BaseUrl} · чанк {detail.ChunkHash}: {detail.Error}");
                 // Failed chunks become an exception, so the catch below can classify this mirror
                 // and move on to the next.
                 throw new InvalidDataException($"Failed chunks: {result.FailedChunks}");

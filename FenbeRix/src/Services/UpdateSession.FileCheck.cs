@@ -30,7 +30,7 @@ internal sealed partial class UpdateSession
 		foreach (var (project, manifest) in plan)
 		{
 			progress.Report("Проверка · " + project.DisplayName);
-			var checked_ = 0;
+			var matches = 0;
 			var missing = 0;
 			var different = 0;
 			var unreadable = 0;
@@ -65,7 +65,7 @@ internal sealed partial class UpdateSession
 							before is not null && before == InstallationState.Stamp(destination, file);
 					}
 					if (ok)
-						checked_++;
+						matches++;
 					else
 					{
 						different++; differentBytes += file.Size;
@@ -90,11 +90,11 @@ internal sealed partial class UpdateSession
 
 			// Checked excludes missing and unreadable files: 10 files with 7 matching, 1
 			// different, 1 missing and 1 unreadable give 8 checked.
-			var projectTotal = manifest.Files.Count; var projectChecked = checked_ + different;
-			checks.Add(new(project.Id, projectTotal, projectChecked, checked_, missing, different, unreadable,
+			var projectTotal = manifest.Files.Count; var projectChecked = matches + different;
+			checks.Add(new(project.Id, projectTotal, projectChecked, matches, missing, different, unreadable,
 				missingBytes, differentBytes));
 			progress.Report($"{project.DisplayName} · всего {projectTotal:N0} · проверено {projectChecked:N0} · " +
-				$"совпадает {checked_:N0} · отсутствует {missing:N0} ({DisplayFormat.Size(missingBytes)}) · " +
+				$"совпадает {matches:N0} · отсутствует {missing:N0} ({DisplayFormat.Size(missingBytes)}) · " +
 				$"отличается {different:N0} ({DisplayFormat.Size(differentBytes)}) · недоступно {unreadable:N0}");
 		}
 		// Cancellation after the last file still throws here, so no report is written and

@@ -455,7 +455,6 @@ internal sealed partial class UpdateSession
             }
         }
 
-        var removable = removableFiles;
         var unknownFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Reparse points are skipped. Access errors are not ignored, so they reach the catch and
         // mark that root's check as incomplete. Rows added before the error remain.
@@ -486,7 +485,7 @@ internal sealed partial class UpdateSession
                     var relative = Path.GetRelativePath(state.Root, fullName).Replace(Path.DirectorySeparatorChar, '/');
                     // Paths are compared in '/' form, ignoring case, like the manifest paths. Add
                     // also removes duplicates.
-                    if (currentPaths.Contains(relative) || removable.Contains(relative) || !unknownFiles.Add(relative)) { continue; }
+                    if (currentPaths.Contains(relative) || removableFiles.Contains(relative) || !unknownFiles.Add(relative)) { continue; }
                     var extension = Path.GetExtension(relative);
                     // Files with .pbo, .bisign or .bikey extensions are flagged as possible
                     // conflicts, but they are still kept.

@@ -338,7 +338,7 @@ internal sealed partial class UpdateSession(HttpClient http, byte[] trustedKey, 
         {
             // Deletes only when a fresh count matches the expected one; expected (3, 1200) against
             // four files now found throws.
-            if (expected is not ({ } objects, { } expectedBytes) || objects != files.Count || expectedBytes != bytes)
+            if (expected is not ({ } expectedFiles, { } expectedBytes) || expectedFiles != files.Count || expectedBytes != bytes)
                 throw new InvalidOperationException("Карантин изменился. Повторите проверку.");
             // Files are removed first; the directory list is in post-order, so each non-recursive
             // Directory.Delete meets an emptied child before its parent.
