@@ -7,7 +7,6 @@
  * Usage: Stubs <folder> [port] [Updater.exe version] [-version V] [-generation N]
  *        [-previous <folder> <version>].
  */
-using System.Net;
 using Stubs;
 
 const string usage = "Usage: Stubs <folder> [port] [Updater.exe version] [-version V] [-generation N] [-previous <folder> <version>]";

@@ -2,7 +2,6 @@
  * Tests of the app's services (FenbeRix, compiled by link): the trial install boundary, the
  * operation gate and the start's command-line parse.
  */
-using DayZUpdater.Core;
 using FenbeRix;
 using FenbeRix.Services;
 using Xunit;

@@ -145,7 +145,7 @@ public sealed class SessionTests : IDisposable
         await using var downloader = new ChunkDownloader(UpdateSession.CreateHttpClient(), cache, 2, 1) { Activity = activity };
         Assert.True((await downloader.DownloadManifestAsync(manifest, _url, CancellationToken.None)).Success);
         var done = activity.Snapshot();
-        Assert.Equal(((long?)_big.Length, (long)_big.Length), (done.StageTotal, done.StageBytes));
+        Assert.Equal((_big.Length, _big.Length), (done.StageTotal, done.StageBytes));
     }
 
     [Fact]

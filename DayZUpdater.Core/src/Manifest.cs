@@ -2,7 +2,6 @@
  * MessagePack records for one manifest file: its path, size and hash, plus its chunks with their
  * offsets, sizes and compression.
  */
-using System.IO.Compression;
 using MessagePack;
 
 namespace DayZUpdater.Core;

@@ -8,7 +8,6 @@
  * order is Prepare, Swap, confirmation, then Complete or Rollback.
  */
 using System.Diagnostics;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Win32.SafeHandles;
 

@@ -8,25 +8,15 @@
  * compares size and SHA-256 before it reads PE headers, so a file is parsed only once its bytes
  * match the record.
  */
-using MessagePack;
 using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http.Headers;
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.PortableExecutable;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.Marshalling;
 using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Text.Json.Serialization.Metadata;
 
 namespace DayZUpdater.Core;
 
@@ -188,8 +178,8 @@ public static class WindowsAuthenticode
    var action=new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
    // The close call in finally runs even if verification throws, releasing the state that the open
    // action allocated.
-   try{return WinVerifyTrust((nint)(-1),ref action,ref data);}
-   finally{data.StateAction=0x00000002/*WTD_STATEACTION_CLOSE*/;WinVerifyTrust((nint)(-1),ref action,ref data);}
+   try{return WinVerifyTrust(-1,ref action,ref data);}
+   finally{data.StateAction=0x00000002/*WTD_STATEACTION_CLOSE*/;WinVerifyTrust(-1,ref action,ref data);}
   }
   finally{Marshal.DestroyStructure<FileInfo>(infoPtr);Marshal.FreeHGlobal(infoPtr);}
  }

@@ -3,7 +3,6 @@
  * progress as a percentage. It throws on a bad declared size (zero, negative or above 512 MiB),
  * early end, trailing bytes or a hash mismatch.
  */
-using System.Buffers;
 using System.Security.Cryptography;
 
 namespace DayZUpdater.Core;

@@ -10,11 +10,9 @@
  */
 using System.Net.Http;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using System.Windows;
 using FenbeRix.Services;
-using System.Security.Cryptography;
 using System.Linq;
 using System.Windows.Controls;
 using System.IO;

@@ -6,7 +6,6 @@
  * Initialize creates the folders and, under a lock, merges a legacy metadata file into the catalog
  * by signed generation and revision.
  */
-using FenbeRix.Services;
 using System.IO;
 using DayZUpdater.Core;
 

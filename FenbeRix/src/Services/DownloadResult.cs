@@ -2,10 +2,6 @@
  * Records a chunked download's outcome: success, planned totals, counts of downloaded, cached and
  * failed chunks and bytes, and per-chunk error messages.
  */
-using System.Buffers;
-using System.Net.Sockets;
-using Polly;
-using FenbeRix.Services;
 
 namespace FenbeRix.Services;
 

@@ -8,7 +8,6 @@
  */
 using DayZUpdater.Core;
 using Microsoft.Win32.SafeHandles;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Security.Cryptography;
 

@@ -6,13 +6,9 @@
  * manifest from it, and records a health status on failure. The static helpers check chunk-cache
  * completeness and the consistency of file entries.
  */
-using System.Collections.Concurrent;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text.Json;
 using DayZUpdater.Core;
 
 namespace FenbeRix.Services;

@@ -8,7 +8,6 @@
  */
 using System.IO;
 using System.Security.Cryptography;
-using System.Text.Json;
 using DayZUpdater.Core;
 
 namespace FenbeRix.Services;

@@ -8,7 +8,6 @@
  * directories paired with the quarantined paths, which matches the inputs
  * CleanEmptyObsoleteDirectories takes.
  */
-using System.Buffers;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;

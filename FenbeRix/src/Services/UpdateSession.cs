@@ -8,16 +8,10 @@
  * with transfer-failure timestamps and speed samples.
  */
 using System.Collections.Concurrent;
-using System.Collections;
-using System.ComponentModel;
 using System.IO;
 using System.Net.Http;
-using System.Runtime.Loader;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Threading;
-using System.Threading.Channels;
 using System.Threading.Tasks;
 using DayZUpdater.Core;
 
