@@ -6,7 +6,6 @@
  * WriteBoundary hook, and WriteAtomic commits through a temp file and a logged move.
  */
 using System.IO;
-using System.Text.RegularExpressions;
 
 namespace DayZUpdater.Core;
 
@@ -60,8 +59,7 @@ public sealed record ManagedRemovalList(
                     // A version record needs a non-negative size, a 64-character lowercase hex
                     // SHA-256 and 1 to 64 source release ids, none of them equal to the version
                     // being validated.
-                    if (entry is not { Size: >= 0 } || !Regex.IsMatch(entry.Sha256 ?? "",
-                            @"\A[0-9a-f]{64}\z") ||
+                    if (entry is not { Size: >= 0 } || !Format.Sha256().IsMatch(entry.Sha256 ?? "") ||
                         entry.SourceReleases is not { Length: > 0 and <= 64 } ||
                         entry.SourceReleases.Any(id => !Format.Id().IsMatch(id ?? "") ||
                             id == version))

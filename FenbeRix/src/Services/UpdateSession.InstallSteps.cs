@@ -90,7 +90,7 @@ internal sealed partial class UpdateSession
         var state = new InstallationState(root, trustedKey, null);
         using var gate = state.Lock();
         if (state.PendingExists) { return false; }
-        var version = SafePath.Resolve(root, "dayz/version.xml");
+        var version = SafePath.Resolve(root, GameVersionXml.InstallPath);
         if (!File.Exists(version) || new FileInfo(version).Length > 16384) { return false; }
         GameVersionXml.Validate(File.ReadAllBytes(version), metadata.Index.GameVersion, metadata.Index.VersionXmlHash);
         return true;
@@ -111,7 +111,7 @@ internal sealed partial class UpdateSession
         string? Blocked(string reason) =>
             $"Запуск лаунчера заблокирован: {reason}. Установленная версия: {local}. Опубликованная версия: {published}.";
 
-        var version = SafePath.Resolve(root, "dayz/version.xml");
+        var version = SafePath.Resolve(root, GameVersionXml.InstallPath);
         try
         {
             if (File.Exists(version) && new FileInfo(version).Length <= 16 * 1024)
@@ -162,7 +162,7 @@ internal sealed partial class UpdateSession
     /// <summary>
     /// Used by InspectObsolete so the version file is never quarantined.
     /// </summary>
-    private static bool IsVersionFile(string path) => path.Equals("dayz/version.xml", StringComparison.OrdinalIgnoreCase);
+    private static bool IsVersionFile(string path) => path.Equals(GameVersionXml.InstallPath, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// These two launcher files are protected from obsolete handling in the same way.

@@ -481,7 +481,7 @@ internal sealed partial class UpdateSession
                         Files = [deferredVersionFile],
                         FormatVersion = 1
                     }, root, ct);
-                    var version = SafePath.Resolve(root, "dayz/version.xml");
+                    var version = SafePath.Resolve(root, GameVersionXml.InstallPath);
                     // The written file is read back and must match the publication's game version
                     // and the expected hash before its stamp is recorded and state is saved again.
                     GameVersionXml.Validate(await File.ReadAllBytesAsync(version, CancellationToken.None), installMetadata.Index.GameVersion, deferredVersionFile.Hash);
