@@ -80,7 +80,7 @@ public enum UpdaterTrustPolicy{Ed25519Required,Ed25519AndAuthenticodeRequired}
 public static class UpdaterTrust
 {
  /// <summary>Follows the distribution policy embedded in the binary.</summary>
- public static UpdaterTrustPolicy FromBuild(System.Reflection.Assembly assembly)=>assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>().Any(a=>a.Key=="UpdaterTrustPolicy" && a.Value=="Ed25519Required")?UpdaterTrustPolicy.Ed25519Required:UpdaterTrustPolicy.Ed25519AndAuthenticodeRequired;
+ public static UpdaterTrustPolicy FromBuild(Assembly assembly)=>assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Any(a=>a.Key=="UpdaterTrustPolicy" && a.Value=="Ed25519Required")?UpdaterTrustPolicy.Ed25519Required:UpdaterTrustPolicy.Ed25519AndAuthenticodeRequired;
 
  public const string ManifestPurpose="elveria-updater-executable";
  public static UpdaterRelease VerifyRelease(byte[] envelope,byte[] key,string channel,UpdaterTrustPolicy policy)

@@ -34,7 +34,7 @@ internal static class ClientProfile
         {
             if (IsolatedTrial)
             {
-                return DayZUpdater.Core.SafePath.Resolve(
+                return SafePath.Resolve(
                     TrialInstallBoundary.Current!.Root, ".elveria-trial-profile");
             }
 
@@ -74,7 +74,7 @@ internal sealed class ProfileStorage
     {
         if (!Path.IsPathFullyQualified(localAppData))
             throw new IOException("Local application data is unavailable.");
-        return DayZUpdater.Core.SafePath.Resolve(localAppData, "ElveRiaDayZUpdater");
+        return SafePath.Resolve(localAppData, "ElveRiaDayZUpdater");
     }
 
     internal string SettingsFile => PathFor("config/settings.json");
@@ -86,7 +86,7 @@ internal sealed class ProfileStorage
     /// beneath the profile root and cannot escape it.
     /// </summary>
     internal string PathFor(string relative) =>
-        DayZUpdater.Core.SafePath.Resolve(profile, relative);
+        SafePath.Resolve(profile, relative);
 
     /// <summary>
     /// Checks a path against a boundary rooted at this profile; Initialize, ReadSettings and Write

@@ -160,7 +160,7 @@ internal sealed partial class SelfUpdateClient
         try
         {
             var (helperPath, helperHash) = ExtractHelper(request.Token);
-            var start = new System.Diagnostics.ProcessStartInfo(helperPath)
+            var start = new ProcessStartInfo(helperPath)
             { WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
             // The helper receives "--apply", this process's PID and the transaction token.
             start.ArgumentList.Add("--apply");
@@ -177,7 +177,7 @@ internal sealed partial class SelfUpdateClient
                 if (UpdaterRelease.HashFile(helperPath) != helperHash)
                     throw new InvalidDataException("Embedded helper SHA-256 mismatch before launch.");
                 Transaction.VerifyEmbeddedHelper(helperPath);
-                using var child = System.Diagnostics.Process.Start(start) ?? throw new IOException("Не удалось запустить помощник обновления.");
+                using var child = Process.Start(start) ?? throw new IOException("Не удалось запустить помощник обновления.");
                 // Include the process start time: PID alone can name a different process after PID reuse.
                 LocalFiles.WriteAtomic(Transaction.HelperLaunchPath(request.Token), Format.Write(new HelperLaunch(request.Token, child.Id, child.StartTime.ToUniversalTime().Ticks, helperIdentity, helperHash)));
                 // The helper must echo the token as its first stdout line within 60 seconds. A
@@ -204,7 +204,7 @@ internal sealed partial class SelfUpdateClient
         var profileStorage = ClientProfile.Storage;
         var path = profileStorage.PathFor("selfupdate/" + token + "/UpdaterHelper.exe");
         profileStorage.RequirePath(path);
-        DayZUpdater.Core.SelfUpdateStorage.EnsurePrivateDirectory(Path.GetDirectoryName(path)!);
+        SelfUpdateStorage.EnsurePrivateDirectory(Path.GetDirectoryName(path)!);
         // CreateNew throws if the file already exists, so an existing helper is never reused or
         // overwritten.
         using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -346,10 +346,10 @@ internal sealed partial class SelfUpdateClient
             using var lockedState = Transaction.Lock("transaction.lock"); if (Transaction.Read() is not null || Transaction.ReadHelperLaunch(token) is not { } launch || outcome.HelperProcessId != launch.ProcessId || outcome.HelperStartUtcTicks != launch.StartUtcTicks) return;
             // GetProcessById throws ArgumentException when no process has that PID. Any process
             // found with that PID blocks deletion.
-            try { using var running = System.Diagnostics.Process.GetProcessById(launch.ProcessId); return; } catch (ArgumentException) { }
+            try { using var running = Process.GetProcessById(launch.ProcessId); return; } catch (ArgumentException) { }
             var profileStorage = ClientProfile.Storage;
             var helperPath = profileStorage.PathFor("selfupdate/" + token + "/UpdaterHelper.exe");
-            if (File.Exists(helperPath)) { profileStorage.RequirePath(helperPath); DayZUpdater.Core.SelfUpdateStorage.EnsurePrivateDirectory(Path.GetDirectoryName(helperPath)!); SelfUpdateFileIdentity.DeleteVerified(helperPath, launch.Identity, launch.Sha256); _log($"Удалён проверенный Helper завершённой транзакции {token}."); }
+            if (File.Exists(helperPath)) { profileStorage.RequirePath(helperPath); SelfUpdateStorage.EnsurePrivateDirectory(Path.GetDirectoryName(helperPath)!); SelfUpdateFileIdentity.DeleteVerified(helperPath, launch.Identity, launch.Sha256); _log($"Удалён проверенный Helper завершённой транзакции {token}."); }
             // The launch record is removed even when the helper file is already gone.
             LocalFiles.Delete(Transaction.HelperLaunchPath(token), "clear completed Helper launch record");
         }
