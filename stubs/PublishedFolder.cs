@@ -45,7 +45,7 @@ public sealed class PublishedFolder
             // The files' newest write time stands for the clock, so the same folder signs the same
             // bytes.
             var time = new DateTimeOffset(paths.Select(File.GetLastWriteTimeUtc).DefaultIfEmpty(DateTime.UnixEpoch).Max());
-            var manifest = new Manifest { ModelId = id, Version = version, CreatedAt = time, Files = files, FormatVersion = 1,
+            var manifest = new Manifest { ManifestId = id, Version = version, CreatedAt = time, Files = files, FormatVersion = 1,
                 TotalSize = files.Sum(f => f.Size), TotalCompressedSize = files.Sum(f => f.Chunks.Sum(c => (long)c.CompressedSize)) };
             var data = MessagePackSerializer.Serialize(manifest, options);
             var signed = MessagePackSerializer.Serialize(new SignedManifest { ManifestData = data, Signature = Sign(data), SignedAt = time }, options);

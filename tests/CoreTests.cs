@@ -116,11 +116,11 @@ public sealed class CoreTests
     public void ManifestRoundTripsThroughGeneratedResolver()
     {
         var options = MessagePackSerializerOptions.Standard.WithResolver(MessagePack.Resolvers.CompositeResolver.Create(GeneratedMessagePackResolver.Instance, MessagePack.Resolvers.StandardResolver.Instance));
-        var manifest = new Manifest { ModelId = "mods-a", Version = "1.0.0", FormatVersion = 1, ComponentVersion = "7",
+        var manifest = new Manifest { ManifestId = "mods-a", Version = "1.0.0", FormatVersion = 1, ComponentVersion = "7",
             AvailablePatches = [new PatchInfo { FromVersion = "0.9.0", ToVersion = "1.0.0", Algorithm = PatchAlgorithm.Zstd }],
             Files = [new FileEntry { Path = "a", Size = 3, Hash = "h", Type = FileType.Text, Chunks = [new ChunkInfo { Hash = "c", Size = 3, CompressedSize = 2, Compression = CompressionType.Zstd }] }] };
         var back = MessagePackSerializer.Deserialize<Manifest>(MessagePackSerializer.Serialize(manifest, options), options);
-        Assert.Equal((manifest.ModelId, manifest.ComponentVersion, 1), (back.ModelId, back.ComponentVersion, back.FormatVersion));
+        Assert.Equal((manifest.ManifestId, manifest.ComponentVersion, 1), (back.ManifestId, back.ComponentVersion, back.FormatVersion));
         Assert.Equal(manifest.Files[0].Chunks[0], back.Files[0].Chunks[0]);
         Assert.Equal(PatchAlgorithm.Zstd, back.AvailablePatches![0].Algorithm);
     }

@@ -33,7 +33,7 @@ public sealed record FileEntry
 [MessagePackObject]
 public sealed record Manifest
 {
-    [Key(0)] public string ModelId { get; set; } = "";
+    [Key(0)] public string ManifestId { get; set; } = "";
     [Key(1)] public string Version { get; set; } = "";
     [Key(2)] public DateTimeOffset CreatedAt { get; set; }
     [Key(3)] public long TotalSize { get; set; }

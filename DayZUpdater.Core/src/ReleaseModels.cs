@@ -117,7 +117,7 @@ public sealed class VerifiedMetadata
       // The signature is verified over the raw ManifestData bytes before they are deserialized.
       if (!algorithm.Verify(trusted, signed.ManifestData, signed.Signature)) throw new InvalidDataException($"Invalid manifest signature: {id}");
       Manifest manifest = MessagePackSerializer.Deserialize<Manifest>(signed.ManifestData, Serialization);
-      if (manifest.Version != Index.Version || manifest.ModelId != id || manifest.FormatVersion != 1) throw new InvalidDataException($"Invalid manifest identity: {id}");
+      if (manifest.Version != Index.Version || manifest.ManifestId != id || manifest.FormatVersion != 1) throw new InvalidDataException($"Invalid manifest identity: {id}");
       manifests.Add(id, manifest);
     }
     // The count must equal the index's count, so every manifest the index lists must belong to an

@@ -315,7 +315,7 @@ using MessagePack;
             // Ten values follow; adding a field means raising this count and adding a matching
             // case in Deserialize at the next index.
             writer.WriteArrayHeader(10);
-            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.ModelId, options);
+            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.ManifestId, options);
             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.Version, options);
             // DateTimeOffset has no formatter in the lookup, so it comes from the outer resolver,
             // and its encoding is whatever that formatter chooses.
@@ -340,7 +340,7 @@ using MessagePack;
             // A shorter array still loads. For example, length 8 leaves FormatVersion 0 and
             // ComponentVersion null, so code reading those fields can see these defaults.
             var length = reader.ReadArrayHeader();
-            var __ModelId__ = default(string);
+            var __ManifestId__ = default(string);
             var __Version__ = default(string);
             var __CreatedAt__ = default(System.DateTimeOffset);
             var __TotalSize__ = default(long);
@@ -356,7 +356,7 @@ using MessagePack;
                 switch (i)
                 {
                     case 0:
-                        __ModelId__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
+                        __ManifestId__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
                         break;
                     case 1:
                         __Version__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
@@ -392,7 +392,7 @@ using MessagePack;
             }
 
             var ____result = new global::DayZUpdater.Core.Manifest();
-            ____result.ModelId = __ModelId__;
+            ____result.ManifestId = __ManifestId__;
             ____result.Version = __Version__;
             ____result.CreatedAt = __CreatedAt__;
             ____result.TotalSize = __TotalSize__;

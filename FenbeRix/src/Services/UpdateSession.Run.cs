@@ -439,9 +439,9 @@ internal sealed partial class UpdateSession
                     manifest.ComponentVersion);
                 // Obsolete files of a prior component are moved only inside a transaction with a
                 // cache id; each move returns its old directory and paths for later folder cleanup.
-                if (priorComponent != null && cacheId is { } workflowId)
+                if (priorComponent != null && cacheId is { } transactionId)
                 {
-                    var moved = QuarantineObsolete(state, workflowId, project, installMetadata, priorComponent, previous.Values, metrics, ct);
+                    var moved = QuarantineObsolete(state, transactionId, project, installMetadata, priorComponent, previous.Values, metrics, ct);
                     if (moved is { } movedDirectory) obsoleteDirectories.Add(movedDirectory);
                 }
                 progress.Report($"Обработано {DisplayFormat.Size(metrics.Changed)} · получено {DisplayFormat.Size(metrics.Downloaded)} · повторно использовано {DisplayFormat.Size(metrics.Reused)}");
@@ -473,7 +473,7 @@ internal sealed partial class UpdateSession
                     ct.ThrowIfCancellationRequested();
                     await assembler.AssembleManifestAsync(new Manifest
                     {
-                        ModelId = "dayz-game",
+                        ManifestId = "dayz-game",
                         Version = installMetadata.Index.Version,
                         CreatedAt = DateTimeOffset.UtcNow,
                         TotalSize = deferredVersionFile.Size,
