@@ -128,13 +128,13 @@ internal sealed class FastDelta(InstallationState state, string? installedHash, 
     {
         // Files can share parents, so each unique ancestor is locked once; the
         // volume root itself is not locked.
-        Stack<string> create = [];
+        Stack<string> ancestors = [];
         // Walks up from the file's directory and stops at the volume root or at the first
         // directory already locked. Each step is pushed, so locking then runs from the top down.
         for (string? directory = Path.GetDirectoryName(path); directory is not null && Path.GetDirectoryName(directory) is not null && !_directories.ContainsKey(directory);
              directory = Path.GetDirectoryName(directory))
-            create.Push(directory);
-        while (create.TryPop(out string? directory))
+            ancestors.Push(directory);
+        while (ancestors.TryPop(out string? directory))
         {
             SafeFileHandle? handle = NtfsChangeJournal.LockDirectory(directory);
             // On a failed lock, the directories locked so far stay held. The file then falls back

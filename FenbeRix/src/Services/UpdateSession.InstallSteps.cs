@@ -50,7 +50,7 @@ internal sealed partial class UpdateSession
             var carried = required.Length - missing.Count;
             // The count before the scan is kept, so the local-chunk figure can be derived as the
             // drop in missing once the scan has run.
-            var unknown = missing.Count;
+            var missingBeforeScan = missing.Count;
             // The previous manifest's entries are searched alongside the current manifest's entries
             // as possible local sources.
             var oldFiles = previous.TryGetValue(project.Id, out var before) ? before.Manifest.Files : [];
@@ -60,9 +60,9 @@ internal sealed partial class UpdateSession
             // Only chunks still in missing after the scan add to the bytes to transfer.
             var transferBytes = required.Where(chunk => missing.Contains(chunk.Hash)).Sum(chunk => chunk.Size);
             // The constructor arguments are, in order: total size of the differing files, distinct
-            // chunks, chunks found locally (unknown minus what is still missing), carried chunks,
+            // chunks, chunks found locally (the drop in missing during the scan), carried chunks,
             // chunks to transfer and bytes to transfer.
-            var item = new ComponentTransfer(project.Id, files.Sum(file => file.Size), required.Length, unknown - missing.Count,
+            var item = new ComponentTransfer(project.Id, files.Sum(file => file.Size), required.Length, missingBeforeScan - missing.Count,
                 carried, missing.Count, transferBytes);
             results.Add(item);
             // All of this component's chunks become known, including the ones still to be

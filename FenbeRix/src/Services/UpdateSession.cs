@@ -107,16 +107,16 @@ internal sealed partial class UpdateSession(HttpClient http, byte[] trustedKey, 
             var active = Format.Read<CachedMetadata>(await File.ReadAllBytesAsync(cachePath, ct));
             var activeActivation = VerifiedMetadata.ReadActivation(active.Bundle.SignedActivation, trustedKey);
             var candidateActivation = candidate.Metadata.Activation;
-            var activeTopology = Topology.Verify(active.Bundle.Topology, trustedKey).Revision;
-            var candidateTopology = candidate.Metadata.Topology.Revision;
+            var activeRevision = Topology.Verify(active.Bundle.Topology, trustedKey).Revision;
+            var candidateRevision = candidate.Metadata.Topology.Revision;
             // Rejects a candidate with an older activation generation, or the same generation with
             // a different activation. It also rejects an older topology revision, or the same
             // revision with different topology bytes. For example, active generation 7 and
             // candidate generation 6 throws.
             if (candidateActivation.Generation < activeActivation.Generation
                 || (candidateActivation.Generation == activeActivation.Generation && candidateActivation != activeActivation)
-                || candidateTopology < activeTopology
-                || (candidateTopology == activeTopology && Format.Hash(active.Bundle.Topology) != Format.Hash(cache.Bundle.Topology)))
+                || candidateRevision < activeRevision
+                || (candidateRevision == activeRevision && Format.Hash(active.Bundle.Topology) != Format.Hash(cache.Bundle.Topology)))
                 throw new InvalidOperationException("Каталог уже обновлён в другом экземпляре приложения. Обновите каталог.");
         }
         // The GUID in "N" form adds 32 hex digits, so concurrent saves never share a staging file.
@@ -162,9 +162,9 @@ internal sealed partial class UpdateSession(HttpClient http, byte[] trustedKey, 
             LogEndpointFailure(revision, publication, "API", url, error));
         // Nothing is saved when the refreshed topology compares equal (==) to the current one.
         if (refreshed == current) return;
-        var cache = connection.Cached.Bundle with { Topology = refreshed };
-        var metadata = new VerifiedMetadata(cache, trustedKey);
-        await SaveAsync(connection with { Cached = connection.Cached with { Bundle = cache }, Metadata = metadata }, ct);
+        var bundle = connection.Cached.Bundle with { Topology = refreshed };
+        var metadata = new VerifiedMetadata(bundle, trustedKey);
+        await SaveAsync(connection with { Cached = connection.Cached with { Bundle = bundle }, Metadata = metadata }, ct);
         // Runs after SaveAsync has replaced _connection, so DownloadMirrors is already the new
         // list. Endpoints that appear only in the old topology lose all their tracked state.
         foreach (var mirror in connection.Metadata.Topology.Mirrors.ExceptBy(DownloadMirrors.Select(Endpoint), Endpoint))
